@@ -237,7 +237,7 @@ namespace CoveredTrader
                     if (isExit && (nTime % 15) == 0)
                     {
                         isExit = false;
-                        await calculateVix();
+                        await calculateSrv();
                     }
 
                     //重置恢復15s計算

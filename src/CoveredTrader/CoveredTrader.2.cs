@@ -15,7 +15,6 @@ using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
 using WebSocket4Net;
-using static MdcCSApi.MdcApiHelper;
 using static System.Net.WebRequestMethods;
 using Timer = System.Timers.Timer;
 

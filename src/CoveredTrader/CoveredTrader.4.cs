@@ -15,8 +15,6 @@ using Newtonsoft.Json;
 using System.Data.SQLite;
 using RemoteEncrypt;
 using MdcCSApi;
-using MdcCSApi.Model;
-using MdcCSApi.Model.Base;
 using System.Runtime.InteropServices.ComTypes;
 using System.Timers;
 
@@ -27,78 +25,6 @@ namespace CoveredTrader
         #region Desginer
 
         #region Parameter
-        private float X;
-        private float Y;
-        private float scaleX;
-        private float scaleY;
-        private float plOptionHeight;
-        private float tcViewerWidth;
-        private static RotatableLabel lbl;
-        private Button btnDislink;
-        private DateTimePicker dtExitTime;
-        private TabControl tcViewer;
-        private ComboBox cbFutYM;
-        private ComboBox cbFutures;
-        private Label lbFuturesCode;
-        private Panel plOption;
-        private Label lbOptionCode;
-        private ComboBox cbOptYM;
-        private ComboBox cbOption;
-        private Panel plExecute;
-        private Button btnCoveredExecute;
-        private Button btnRelease;
-        private Button btnRunStop;
-        private CheckBox chkRelease;
-        private TextBox txProLos;
-        private TextBox txLoss;
-        private TextBox txProfit;
-        private ComboBox cbSetupProLos;
-        private Button btnSetupProLos;
-        private TextBox txSetupProLos;
-        private NumericUpDown numExecutePlus;
-        private ComboBox cbZoneLS;
-        private RadioButton rbOpt100;
-        private RadioButton rbOpt50;
-        private Label lbResizeHeight;
-        private ComboBox cbCoveredType;
-        private NumericUpDown numTouchPrice;
-        private Label lbSRV;
-        private NumericUpDown numLongTerm;
-        private NumericUpDown numShortTerm;
-        private static int setupShortTerm;
-        private static int setupLongTerm;
-        private static int initalHour;
-        private static DateTime currentDateTime;
-        private static DateTime initalExitTime;
-        private static double srv;
-        private static int setupExeLevel;
-        private static List<Contract> contractList = new List<Contract>();
-        private static string futKey = string.Empty;
-        private static string optKey = string.Empty;
-        private static List<string> optSubList = new List<string>();
-        private static List<int> viewStrikeList = new List<int>();
-        private static double preClose;
-        private static double lastPrice;
-        private static string fixprice;
-        private static string evenprice;
-        public static DataGridView coveredGridView;
-        private static bool isRunTime;
-        private static bool is_Link;
-        private static bool is_Login;
-        private static bool is_Depth;
-        private static int rhcount;
-        private static int rwcount;
-        private static string coveredStatus = string.Empty;
-        private static bool canExecute;
-        private static bool is_ViewExecute;
-        private static bool isCallModify;
-        private static bool isPutModify;
-        private static string modifyCall;
-        private static string modifyPut;
-        private static double initalMinLoss;
-        private static bool is_RunPrtLos;
-        private static bool isExistStrategy;
-        private static List<CoveredStrategy> coveredStrategyList = new List<CoveredStrategy>();
         #endregion Parameter
 
         #region Control Event

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static MdcCSApi.MdcObject;
 
 namespace CoveredTrader
 {

@@ -21,10 +21,6 @@ namespace CoveredTrader
 {
     public partial class CoveredTrader : Form
     {
-        /// <summary>
-        /// Horizontal position of the title, stored between redraws.
-        /// </summary>
-        private float X; //標題位置X軸記錄
 
         //----- 系統相關 -----
         private static string systemCode = "CoveredTrader_v3.1.0";

@@ -1,3 +1,4 @@
+using static CoveredTrader.CoveredTrader;
 namespace CoveredTrader
 {
     using OpenQA.Selenium.Chrome;

@@ -1,3 +1,4 @@
+using static CoveredTrader.CoveredTrader;
 using System;
 using System.Collections.Generic;
 using System.Linq;

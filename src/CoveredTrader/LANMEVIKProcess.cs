@@ -1,3 +1,4 @@
+using static CoveredTrader.CoveredTrader;
 using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
@@ -113,7 +114,7 @@ namespace CoveredTrader
             bool calSuccess = true;
             foreach (SorApi.Acc acc in Accs_.Values)
             {
-                if (!acc.CAErrCode.Equals(SorApi.Acc.CaErrCode.CA_SUCCESS))
+                if (!acc.CAErrCode.Equals(SorApi.CAErrCode.ERR_Success))
                 {
                     calSuccess = false;
                     // caMsg is only appended to and never cleared in this class, so it holds the

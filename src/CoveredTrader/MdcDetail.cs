@@ -1,3 +1,4 @@
+using static CoveredTrader.CoveredTrader;
 using MdcCSApi;
 using Newtonsoft.Json;
 using System;

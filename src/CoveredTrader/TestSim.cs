@@ -1,4 +1,4 @@
-using Jnlib;
+using static CoveredTrader.CoveredTrader;
 using MdcCSApi;
 using Newtonsoft.Json;
 using RemoteEncrypt;
