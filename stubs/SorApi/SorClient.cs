@@ -42,14 +42,16 @@ namespace SorApi
             public string Rid, ClOrdID, BrkNo, IvacNo, Side, Symbol, PriType, Price, OrdNo, Code = "0", Status;
             public int Qty, DealQty;
             public double DealAmt;
+            public DateTime Day = DateTime.Today;
         }
 
-        // The broker's order book lives as long as the client: a relink sees the day's orders.
-        readonly List<Order> book_ = new List<Order>();
+        // The broker's order book outlives the client: positions stay across relinks and days.
+        static readonly List<Order> book_ = new List<Order>();
         // Rows of the data file for the signed-on user: user, password, 證券/期貨, branch, account.
         List<string[]> accounts_ = null;
-        // Events leave one at a time from a background task, in the order they were raised.
-        Task events_ = Task.FromResult(0);
+        // Events leave one at a time from a background task, in the order they were raised; the
+        // book is only touched there.
+        static Task events_ = Task.FromResult(0);
 
         public SorClient(bool isEventOnMessageLoop)
         {
@@ -191,9 +193,10 @@ namespace SorApi
                 (20, done ? o.Status : "刪單 失敗 查無可刪委託"), (21, done ? "90" : "99")));
         }
 
+        // 131: the day's orders of the user's accounts again, as full rows.
         void Recover(List<string[]> acc)
         {
-            var rows = book_.Where(o => Mine(acc, o.BrkNo, o.IvacNo)).Select(o => "TwfOrd\n" + OrdRow(o)).ToList();
+            var rows = book_.Where(o => o.Day == DateTime.Today && Mine(acc, o.BrkNo, o.IvacNo)).Select(o => "TwfOrd\n" + OrdRow(o)).ToList();
             if (rows.Count > 0) OnSorReportEvent?.Invoke(this, string.Join("\n", rows));
         }
 
