@@ -602,7 +602,7 @@ namespace CoveredTrader
                 int exitDays = Int32.Parse(outDateTime.ToString("yyyyMMdd"));
                 string strDate = currentDateTime.ToString("yyyyMMdd");
                 string strClock = currentDateTime.ToString("HHmmss");
-                if (int.Parse(strDate) > exitDays || int.Parse(strClock) >= exitClock)
+                if (int.Parse(strDate) > exitDays || (int.Parse(strDate) == exitDays && int.Parse(strClock) >= exitClock))
                 {
                     bool e = false;
                     int setTimer = 6;

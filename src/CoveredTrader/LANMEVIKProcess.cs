@@ -1418,6 +1418,27 @@ namespace CoveredTrader
         }
 
         /// <summary>
+        /// 每日結束時間: 結束下單用戶端，下次連線時重新建立。失敗時回傳 false。
+        /// </summary>
+        public static bool exitFutures()
+        {
+            try
+            {
+                if (SorClient_ != null)
+                {
+                    SorClient_.Disconnect();
+                    SorClient_ = null;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                coveredMethod.Log($"exitFutures Exception: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Unlike Disconnect, this version catches and logs any error from the client.
         /// </summary>
         public static void disconnect()
