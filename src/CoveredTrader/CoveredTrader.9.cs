@@ -51,7 +51,7 @@ namespace CoveredTrader
         private static DateTime initalExitTime = DateTime.Now;  //系統登出時間
         private static DateTime outDateTime = DateTime.Now;
         private static DateTime loginDateTime = DateTime.Now; //初始化登入時間
-        private static string authorizationIP = "ws://203.0.113.10:11020";
+        private static string authorizationIP = ConfigurationManager.AppSettings.Get("AuthorizationIP").Trim();
         private static WebSocket webSocket4Net = null;
         private static string dueDate = string.Empty;
         private static bool chkAuthorization = true;
