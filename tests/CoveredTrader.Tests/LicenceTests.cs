@@ -1,9 +1,6 @@
-using CoveredTrader;
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using WebSocket4Net;
@@ -12,116 +9,87 @@ using Xunit;
 namespace CoveredTrader.Tests
 {
     /// <summary>
-    /// Licence login (job 4): the program's own websocket login against the licence server
-    /// stand-in, which always refuses, and the receive rules the login rests on. Each test starts
-    /// the stand-in itself on the port of AuthorizationIP.
+    /// 授權登入 (job 4)：程式自己的 websocket 登入對上一律拒絕的授權伺服器替身，以及登入所依的接收規則。
+    /// 替身由測試自己在 AuthorizationIP 的埠上啟動。
     /// </summary>
     [Collection("Form")]
     public class LicenceTests : IDisposable
     {
-        private static readonly Type formType = typeof(global::CoveredTrader.CoveredTrader);
-        private readonly int port = new Uri(ConfigurationManager.AppSettings.Get("AuthorizationIP")).Port;
-        private LicenceServer.LicenceServer server;
-        private readonly global::CoveredTrader.CoveredTrader form;
+        readonly FormFixture f;
+        readonly int port = new Uri(ConfigurationManager.AppSettings.Get("AuthorizationIP")).Port;
+        LicenceServer.LicenceServer server;
 
-        public LicenceTests()
-        {
-            form = FormHost.Create();
-        }
+        public LicenceTests(FormFixture fixture) { f = fixture; }
 
         public void Dispose()
         {
             server?.Stop();
-            FormHost.Close(form);
+            if (f.Get<bool>("is_Link")) f.Ui(() => f.Call("disLink"));
+            f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10);
+        }
+
+        /// <summary>連線後的狀態 (link 與 CASuccess 所設)，不經券商替身。</summary>
+        void linked()
+        {
+            f.Ui(() => f.Call("disableUserSetup"));
+            f.Set("is_Link", true);
         }
 
         [Fact]
         public void Login_IsRefusedByTheLicenceServer_AndDisconnects()
         {
             server = LicenceServer.LicenceServer.Start(port);
-            FormHost.LinkAndChooseAccount(form);
+            f.Ui(() => { f.Get<TextBox>("txId").Text = "A123456789"; f.Get<TextBox>("txPw").Text = "1234"; f.Get<Button>("btnLink").PerformClick(); });
+            Assert.True(f.WaitFor(() => f.Get<bool>("is_Link") && f.Get<ComboBox>("cbFuturesAccount").Items.Count > 0, 20));
+            f.Ui(() => f.Get<ComboBox>("cbFuturesAccount").SelectedIndex = 0);
 
-            form.Invoke(new Action(() => get<Button>("btnLogin").PerformClick()));
+            f.Ui(() => f.Get<Button>("btnLogin").PerformClick());
 
-            Assert.True(waitFor(() => !get<bool>("is_Link") && logged().Any(p => p.Contains(LicenceServer.LicenceServer.RefusedStatus))));
-            var lines = logged();
-            Assert.True(lines.FindIndex(p => p.Contains("登入驗證")) < lines.FindIndex(p => p.Contains(LicenceServer.LicenceServer.RefusedStatus)));
-            Assert.False(get<bool>("is_Login"));
-            Assert.Null(get<WebSocket>("webSocket4Net"));
-            Assert.True(waitFor(() => get<Button>("btnLink").Enabled));
+            Assert.True(f.WaitLog(LicenceServer.LicenceServer.RefusedStatus, 20));
+            Assert.True(f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10));
+            var logs = f.Logs().ToList();
+            Assert.True(logs.FindIndex(l => l.Contains("登入驗證")) < logs.FindIndex(l => l.Contains(LicenceServer.LicenceServer.RefusedStatus)));
+            Assert.False(f.Get<bool>("is_Login"));
+            Assert.Null(f.Get<WebSocket>("webSocket4Net"));
         }
 
         [Fact]
         public void Login_WithoutLicenceServer_KeepsReconnecting()
         {
-            set("is_Link", true);
+            linked();
 
-            form.Invoke(new Action(() => get<Button>("btnLogin").PerformClick()));
-            var first = get<WebSocket>("webSocket4Net");
+            f.Ui(() => f.Call("login"));
+            var first = f.Get<WebSocket>("webSocket4Net");
 
-            Assert.True(waitFor(() => get<WebSocket>("webSocket4Net") != first));
-            Assert.True(get<bool>("is_Link"));
-            Assert.False(get<bool>("is_Login"));
-            set("is_Link", false);
+            Assert.True(f.WaitFor(() => f.Get<WebSocket>("webSocket4Net") != first, 10));
+            Assert.True(f.Get<bool>("is_Link"));
+            Assert.False(f.Get<bool>("is_Login"));
         }
 
         [Fact]
         public void UnparsableMessage_IsOnlyLogged()
         {
-            set("is_Link", true);
-            int before = logged().Count;
+            linked();
+            int lines = f.Logs().Length;
 
-            invoke("WebSocket4Net_MessageReceived", null, new MessageReceivedEventArgs("{ExecuteItem: InitalPlatform"));
+            f.Call("WebSocket4Net_MessageReceived", null, new MessageReceivedEventArgs("{\"ExecuteItem\":\"InitalPlatform\""));
 
-            Thread.Sleep(500);
-            Assert.Equal(before, logged().Count);
-            Assert.True(get<bool>("is_Link"));
-            set("is_Link", false);
+            Thread.Sleep(1000);
+            Assert.Equal(lines, f.Logs().Length);
+            Assert.True(f.Get<bool>("is_Link"));
         }
 
         [Fact]
-        public void RefusedInitalPlatform_LogsItsStatus_AndDisconnects_EvenWithADueDate()
+        public void RefusedInitalPlatform_LogsItsStatus_AndDisconnects_WhateverItsDueDate()
         {
-            set("is_Link", true);
+            linked();
 
-            form.ReceiveProcess(new JnReceive { ExecuteItem = "InitalPlatform", jnInitalPlatform = new JnInitalPlatform { Pass = false, CertificateStatus = "授權已到期", DueDate = "20991231" } });
+            f.Form.ReceiveProcess(new JnReceive { ExecuteItem = "InitalPlatform", jnInitalPlatform = new JnInitalPlatform { Pass = false, CertificateStatus = "授權已到期", DueDate = "20991231" } });
 
-            Assert.True(waitFor(() => !get<bool>("is_Link") && logged().Contains("授權已到期")));
-            Assert.False(get<bool>("is_Login"));
-            Assert.Equal(string.Empty, get<string>("dueDate"));
-        }
-
-        private List<string> logged()
-        {
-            var lines = new List<string>();
-            form.Invoke(new Action(() =>
-            {
-                foreach (var item in get<ListBox>("logBox").Items) lines.Add(item.ToString());
-            }));
-            lock (get<List<string>>("_lstLogs")) lines.AddRange(get<List<string>>("_lstLogs"));
-            return lines.Select(p => p.Length > 24 ? p.Substring(24) : p).ToList();
-        }
-
-        private T get<T>(string name)
-        {
-            var field = formType.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-            return (T)field.GetValue(field.IsStatic ? null : form);
-        }
-
-        private void set(string name, object value)
-        {
-            formType.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
-        }
-
-        private void invoke(string name, params object[] args)
-        {
-            formType.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
-        }
-
-        private static bool waitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
-            return done();
+            Assert.True(f.WaitLog("授權已到期", 10));
+            Assert.True(f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10));
+            Assert.False(f.Get<bool>("is_Login"));
+            Assert.Equal(string.Empty, f.Get<string>("dueDate"));
         }
     }
 }
