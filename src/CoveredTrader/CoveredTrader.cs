@@ -443,6 +443,7 @@ namespace CoveredTrader
                 {
                     if (webTable[i].Contains("TAIBOR定盤")) idxTable.Add(i);
                 }
+                if (idxTable.Count == 0) return;
                 var trList = new List<double>();
                 trList.Add(0);
                 trList.Add(0);

@@ -16,7 +16,8 @@ namespace CoveredTrader
     /// </summary>
     class CrawlerData
     {
-        private static string ratePath = ConfigurationManager.AppSettings.Get("RatePath");
+        // A relative RatePath is a page beside the program.
+        private static string ratePath = new Uri(new Uri(System.IO.Path.GetDirectoryName(typeof(CrawlerData).Assembly.Location) + "/"), ConfigurationManager.AppSettings.Get("RatePath")).AbsoluteUri;
         /// <summary>
         /// Returns the trimmed text of every table cell in document order, flattened row by row; on
         /// any failure the error is reported and an empty or partial list comes back instead of an
