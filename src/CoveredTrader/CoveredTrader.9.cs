@@ -232,12 +232,12 @@ namespace CoveredTrader
 
                 DateTime now = DateTime.Now;
                 TimeSpan ts = settlementDate - now;
-                // Finds the first pair whose day count is greater than the whole days left.
-                // ts.Days truncates, so 12.9 days counts as 12.
+                // Finds the first pair whose day count is greater than the days left. A month
+                // already settled (below 0 days) finds none.
                 int index = 0;
                 for (int i = 0; i < rateList.Count; i += 2)
                 {
-                    if (ts.Days < rateList[i])
+                    if (ts.TotalDays < rateList[i])
                     {
                         index = i;
                         break;
