@@ -4,7 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build src/CoveredTrader/CoveredTrader.csproj -v q -nologo
 export MONO_IOMAP=all
-export CHROMIUM_FLAGS="--no-sandbox"
+# Selenium Manager 只找本機的 chromedriver 與 chromium，不上網下載
+export SE_OFFLINE=true
 app=src/CoveredTrader/bin/Debug/net48/CoveredTrader.exe
 if [ -n "${DISPLAY:-}" ]; then
     mono "$app"

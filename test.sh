@@ -3,5 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-export CHROMIUM_FLAGS="--no-sandbox"
+# Selenium Manager 只找本機的 chromedriver 與 chromium，不上網下載
+export SE_OFFLINE=true
 xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test tests/CoveredTrader.Tests
