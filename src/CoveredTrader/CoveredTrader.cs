@@ -338,6 +338,7 @@ namespace CoveredTrader
             initalGridView();
 
             Log("Start CoveredTrader");
+            tmTimer.Start();
         }
         private void MainForm_Load()
         {

@@ -34,16 +34,16 @@ namespace CoveredTrader.Tests
             var plOption = f.Get<Panel>("plOption");
             int height = f.Ui(() => plOption.Height);
             f.Ui(() => f.Call("lbResizeHeight_Click", null, null));
-            Assert.Equal(0, f.Ui(() => plOption.Height));
+            Assert.True(f.WaitFor(() => plOption.Height == 0, 5));
             f.Ui(() => f.Call("lbResizeHeight_Click", null, null));
-            Assert.Equal(height, f.Ui(() => plOption.Height));
+            Assert.True(f.WaitFor(() => plOption.Height == height, 5));
 
             var tcViewer = f.Get<TabControl>("tcViewer");
             int width = f.Ui(() => tcViewer.Width);
             f.Ui(() => f.Call("lbResizeWidth_Click", null, null));
-            Assert.Equal(0, f.Ui(() => tcViewer.Width));
+            Assert.True(f.WaitFor(() => tcViewer.Width == 0, 5));
             f.Ui(() => f.Call("lbResizeWidth_Click", null, null));
-            Assert.Equal(width, f.Ui(() => tcViewer.Width));
+            Assert.True(f.WaitFor(() => tcViewer.Width == width, 5));
         }
     }
 }
