@@ -484,7 +484,7 @@ namespace CoveredTrader
                             dgv.Cells["ordno"].Value = orderReport.OrdNo ?? string.Empty;
                             if (dgv.Cells["cancel"] is DataGridViewButtonCell cancelCell)
                             {
-                                cancelCell.FlatStyle = FlatStyle.Popup;
+                                cancelCell.FlatStyle = FlatStyle.Flat;
                                 cancelCell.Style.ForeColor = showCancel ? Color.Green : Color.Gray;
                                 cancelCell.Style.BackColor =  showCancel ? Color.MintCream : Color.White;
                             }
@@ -511,7 +511,7 @@ namespace CoveredTrader
                     row.Cells["ordno"].Value = orderReport.OrdNo ?? string.Empty;
                     if (row.Cells["cancel"] is DataGridViewButtonCell cancelCell)
                     {
-                        cancelCell.FlatStyle = FlatStyle.Popup;
+                        cancelCell.FlatStyle = FlatStyle.Flat;
                         cancelCell.Style.ForeColor = showCancel ? Color.Green : Color.Gray;
                         cancelCell.Style.BackColor = showCancel ? Color.MintCream : Color.White;
                     }
@@ -658,7 +658,7 @@ namespace CoveredTrader
                             dgvr.Cells["transaction"].Value = DateTime.Now.ToString("HH:mm:ss");
                             if (dgvr.Cells["cover"] is DataGridViewButtonCell coverCell)
                             {
-                                coverCell.FlatStyle = FlatStyle.Popup;
+                                coverCell.FlatStyle = FlatStyle.Flat;
                                 coverCell.Style.ForeColor = Color.Blue;
                             }
                         }
@@ -681,7 +681,7 @@ namespace CoveredTrader
                     row.Cells["transaction"].Value = DateTime.Now.ToString("HH:mm:ss");
                     if (row.Cells["cover"] is DataGridViewButtonCell coverCell)
                     {
-                        coverCell.FlatStyle = FlatStyle.Popup;
+                        coverCell.FlatStyle = FlatStyle.Flat;
                         coverCell.Style.ForeColor = Color.Blue;
                     }
                     holdStatusGridView.FirstDisplayedScrollingRowIndex = Math.Max(0, i - ((plHoldStatus.Height / rowheight) - 1));

@@ -203,7 +203,7 @@ namespace CoveredTrader
                     if (!string.IsNullOrEmpty(o.Value.OrdNo)) { row.Cells["ordno"].Value = o.Value.OrdNo; }
 
                     DataGridViewButtonCell cancelCell = (DataGridViewButtonCell)row.Cells["cancel"];
-                    cancelCell.FlatStyle = FlatStyle.Popup;
+                    cancelCell.FlatStyle = FlatStyle.Flat;
                     cancelCell.Style.ForeColor = isCancel ? Color.Green : Color.Gray;
                     cancelCell.Style.BackColor = isCancel ? Color.MintCream : Color.White;
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -58,9 +59,11 @@ namespace SorApi
             // The program passes false: events come from the client's own thread.
         }
 
+        // Each answer comes back after a network round trip, never before the call that asked
+        // for it has returned.
         void Raise(Action a)
         {
-            lock (book_) events_ = events_.ContinueWith(t => a(), TaskScheduler.Default);
+            lock (book_) events_ = events_.ContinueWith(t => { Thread.Sleep(50); a(); }, TaskScheduler.Default);
         }
 
         public void Connect(string server, string sysid, string user, string pass)
@@ -71,7 +74,7 @@ namespace SorApi
             try
             {
                 string file = Environment.GetEnvironmentVariable("SORAPI_ACCOUNTS")
-                    ?? Path.Combine(Path.GetDirectoryName(typeof(SorClient).Assembly.Location), "SorAccounts.txt");
+                    ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SorAccounts.txt");
                 rows = File.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith("#"))
                     .Select(l => l.Split(',').Select(s => s.Trim()).ToArray()).Where(r => r[0] == user).ToList();
                 if (rows.Count == 0) err = $"查無使用者 {user}";
