@@ -76,7 +76,7 @@ namespace SorApi
                 string file = Environment.GetEnvironmentVariable("SORAPI_ACCOUNTS")
                     ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SorAccounts.txt");
                 rows = File.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith("#"))
-                    .Select(l => l.Split(',').Select(s => s.Trim()).ToArray()).Where(r => r[0] == user).ToList();
+                    .Select(l => l.Split(',').Select(s => s.Trim()).ToArray()).Where(r => r.Length > 4 && r[0] == user).ToList();
                 if (rows.Count == 0) err = $"查無使用者 {user}";
                 else if (rows[0][1] != pass) err = "密碼錯誤";
             }
