@@ -34,9 +34,14 @@ namespace CoveredTrader.Tests
             Dictionary<string, string> found = null;
             WaitFor(() =>
             {
-                found = Get<DataGridView>(grid).Rows.Cast<DataGridViewRow>()
-                    .Select(r => r.Cells.Cast<DataGridViewCell>().ToDictionary(c => c.OwningColumn.Name, c => c.Value?.ToString() ?? string.Empty))
-                    .FirstOrDefault(r => r[column] == value && (when == null || when(r)));
+                // the program also clears the grids from its own threads: then look again
+                try
+                {
+                    found = Get<DataGridView>(grid).Rows.Cast<DataGridViewRow>()
+                        .Select(r => r.Cells.Cast<DataGridViewCell>().ToDictionary(c => c.OwningColumn.Name, c => c.Value?.ToString() ?? string.Empty))
+                        .FirstOrDefault(r => r[column] == value && (when == null || when(r)));
+                }
+                catch (InvalidOperationException) { }
                 return found != null;
             });
             return found;
