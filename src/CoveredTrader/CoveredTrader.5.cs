@@ -419,10 +419,10 @@ namespace CoveredTrader
                 rbBackupIp.Enabled = true;
 
                 // The broker is disconnected last, after the quote session is closed and the UI is
-                // reset. The log writer stops after it.
+                // reset. The log writer stops after it when the program is exiting.
                 await Task.Run(() => { LANMEVIKProcess.disconnect(); });
 
-                _logWritter.Stop();
+                if (is_Exit) _logWritter.Stop();
             }
             catch (Exception ex)
             {

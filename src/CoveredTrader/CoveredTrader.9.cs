@@ -48,7 +48,7 @@ namespace CoveredTrader
         //----- Strategy 針對策略 -----
         private static string strategyDate = string.Empty;
         private static DateTime currentDateTime = DateTime.Now; //當前時間
-        private static DateTime initalExitTime = DateTime.MaxValue;  //系統登出時間
+        private static DateTime initalExitTime = DateTime.Now;  //系統登出時間
         private static DateTime outDateTime = DateTime.Now;
         private static DateTime loginDateTime = DateTime.Now; //初始化登入時間
         private static string authorizationIP = ConfigurationManager.AppSettings.Get("AuthorizationIP").Trim();
