@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# 建置並啟動 CoveredTrader (Mono)；沒有顯示器時在 Xvfb 上執行。
+# 建置並啟動 CoveredTrader (Mono) 與它需要的 stubs/ 替身；沒有顯示器時在 Xvfb 上執行。
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build src/CoveredTrader/CoveredTrader.csproj -v q -nologo
@@ -7,6 +7,9 @@ export MONO_IOMAP=all
 # Selenium Manager 只找本機的 chromedriver 與 chromium，不上網下載
 export SE_OFFLINE=true
 app=src/CoveredTrader/bin/Debug/net48/CoveredTrader.exe
+# 授權伺服器替身 (stubs/LicenceServer) 與程式一起啟動，程式結束後停止
+sh stubs/LicenceServer/licence-server.sh start
+trap 'sh stubs/LicenceServer/licence-server.sh stop' EXIT
 if [ -n "${DISPLAY:-}" ]; then
     mono "$app"
 else
