@@ -235,7 +235,7 @@ namespace CoveredTrader
             // ini檔
             initSetup = new IniFile(userSetup);
 
-            await Task.Run(() => { iniFiles_Read(); });
+            iniFiles_Read();
 
             // Log全域 parameter
             //parameters for external use: (_dateToday, filePath)
