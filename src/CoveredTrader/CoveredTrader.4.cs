@@ -31,7 +31,7 @@ namespace CoveredTrader
 
         private void dtExitTime_ValueChanged(object sender, EventArgs e)
         {
-            DateTime v = dtExitTime.Value;
+            DateTime v = currentDateTime.Date + dtExitTime.Value.TimeOfDay;
             // Reference point for the rollover is today's date at initalHour, with minutes and
             // seconds zeroed.
             DateTime i = new DateTime(currentDateTime.Year, currentDateTime.Month, currentDateTime.Day, initalHour, 0, 0);
