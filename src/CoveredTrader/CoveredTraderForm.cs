@@ -732,8 +732,6 @@ namespace CoveredTrader
                 is_ViewExecute = false;
                 // Setting isExecute ends the viewing loop on its next condition check.
                 isExecute = true;
-                this.btnCoveredExecute.Enabled = false;
-                this.btnCoveredExecute.ForeColor = Color.Black;
                 this.numMinCharge.Enabled = false;
                 this.numOptionGap.Enabled = false;
                 this.numFuturesGap.Enabled = false;
@@ -743,6 +741,9 @@ namespace CoveredTrader
                 // The quantity is reset to 1 before the box is disabled.
                 this.numExecutePlus.Value = 1;
                 this.numExecutePlus.Enabled = false;
+                // After the quantity reset, whose handler enables the button again.
+                this.btnCoveredExecute.Enabled = false;
+                this.btnCoveredExecute.ForeColor = Color.Black;
 
                 double tempMinLoss = 0;
                 double tempMaxProfit = 0;
