@@ -76,9 +76,6 @@ namespace CoveredTrader.Tests
             return text;
         }
 
-        string Dump() => string.Join("\n", Lines()) + "\n" + string.Join("\n", f.Ui(() => Application.OpenForms.Cast<Form>().Where(p => p.GetType().Name == "MessageBoxForm")
-            .Select(p => (string)p.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p)).ToArray())) + "\n" + string.Join("\n", Rows().Select(r => string.Join(" ", r.Values)));
-
         // the log lines of this test
         string[] Lines() => f.Logs().Skip(logged).ToArray();
 
@@ -233,7 +230,7 @@ namespace CoveredTrader.Tests
 
             Dictionary<string, string>[] proposal = null;
             ClickLater("btnCoveredExecute_Click", () => { f.Set("isRunTime", true); proposal = Rows(); });
-            Assert.True(f.WaitFor(() => !Get<Button>("btnCoveredExecute").Enabled && Get<List<string>>("executeContractList").Count == 2, 10), Dump());
+            Assert.True(f.WaitFor(() => !Get<Button>("btnCoveredExecute").Enabled && Get<List<string>>("executeContractList").Count == 2, 10));
             string code = f.Get<List<CoveredStrategy>>("coveredStrategyList")[0].CoveredCode;
             codes.Add(code);
 
@@ -266,28 +263,28 @@ namespace CoveredTrader.Tests
             string code = Run(1000, -5000, (Call, -1, 60), (Fut, 1, 22100), (Fut, -1, 21900), (Put, -1, 40));
 
             // between the levels nothing opens: the rows wait
-            Assert.True(Monitored(() => Rows().Where(r => r["contract"] != string.Empty).All(r => r["execute"] == "執行中") && Row(Fut, 1)["marketprice"] == "22000"), Dump());
+            Assert.True(Monitored(() => Rows().Where(r => r["contract"] != string.Empty).All(r => r["execute"] == "執行中") && Row(Fut, 1)["marketprice"] == "22000"));
             Assert.Empty(Orders());
 
             // a buy level opens at or above it, then the options on the next pass
             Quote(Fut, 22150);
-            Assert.True(Monitored(() => Orders().Count == 3), Dump());
+            Assert.True(Monitored(() => Orders().Count == 3));
             Assert.Equal(new[] { "B TMFI7 1 O", "S TX122500I7 1 O", "S TX121500U7 1 O" }, Orders().Select(Order));
             Assert.Equal(Row(Fut, 1)["guid"], (string)Orders()[0]["ClOrdID"]);
             Assert.Equal("22150", Row(Fut, 1)["entrustdeal"]);
             Assert.Equal(string.Empty, Row(Fut, -1)["dealtime"]);
-            Assert.True(f.WaitFor(() => Legs(code).Count(l => l[4] != string.Empty) == 3, 5), Dump() + string.Join("\n", Legs(code).Select(l => string.Join(" ", l))));
+            Assert.True(f.WaitFor(() => Legs(code).Count(l => l[4] != string.Empty) == 3, 5));
             var dealt = Legs(code).First(l => l[0] == Fut && l[1] == "1");
             Assert.Equal(new[] { "22150", Row(Fut, 1)["dealtime"] }, new[] { dealt[2], dealt[4] });
 
             // a sell level opens at or below it; (21900 - 22150) x 10 + (40 - 60) x -50 + (40 - 40) x -50
             Quote(Fut, 21900); Quote(Call, 40);
-            Assert.True(Monitored(() => Orders().Count == 4 && Get<TextBox>("txProLos").Text == "-1500" && Row(Fut, -1)["execute"] == "已執行"), Dump());
+            Assert.True(Monitored(() => Orders().Count == 4 && Get<TextBox>("txProLos").Text == "-1500" && Row(Fut, -1)["execute"] == "已執行"));
             Assert.Equal("S TMFI7 1 O", Order(Orders()[3]));
 
             // (22200 - 22150) x 10 + (22200 - 21900) x -10 + (20 - 60) x -50 + (10 - 40) x -50 = 1000: take profit, every leg closed
             Quote(Fut, 22200); Quote(Call, 20); Quote(Put, 10);
-            Assert.True(Monitored(() => Orders().Count == 8), Dump());
+            Assert.True(Monitored(() => Orders().Count == 8));
             Assert.Equal(new[] { "B TX122500I7 1 C", "S TMFI7 1 C", "B TMFI7 1 C", "B TX121500U7 1 C" }, Orders().Skip(4).Select(Order));
             Assert.Equal("停利", Status(code)[3]);
             Assert.NotEqual(string.Empty, Status(code)[2]);
@@ -301,18 +298,18 @@ namespace CoveredTrader.Tests
             Contracts();
             Quote(Fut, 22000); Quote(Call, 30); Quote(Put, 20);
             string code = Run(9000, -1000, (Call, -1, 30), (Fut, 1, 22100), (Fut, 1, 22000));
-            string guid = Row(Fut, 1)["guid"];
 
             // the lower level fills at the broker stand-in at the last price, then the call
-            Assert.True(Monitored(() => Rows().Count(r => r["dealtime"] != string.Empty) == 2), Dump());
-            Assert.True(f.WaitFor(() => Rows("orderReportGridView").Count(r => r["executestatus"] == "全部成交") == 2, 10));
+            int Filled() => Rows("orderReportGridView").Count(r => (r["commoditycode"] == "TMFI7" || r["commoditycode"] == "TX122500I7") && r["executestatus"] == "全部成交");
+            Assert.True(Monitored(() => Rows().Count(r => r["dealtime"] != string.Empty) == 2));
+            Assert.True(f.WaitFor(() => Filled() == 2, 10));
             Assert.Contains(Rows("orderReportGridView"), r => r["commoditycode"] == "TMFI7" && r["side"] == "B" && r["dealprice"] == "22000");
             Assert.Contains(Rows("orderReportGridView"), r => r["commoditycode"] == "TX122500I7" && r["side"] == "S" && r["dealprice"] == "30");
 
             // (21890 - 22000) x 10 = -1100: stop loss; the unfilled 22100 leg sends nothing
             Quote(Fut, 21890);
-            Assert.True(Monitored(() => Status(code)[3] == "停損"), Dump());
-            Assert.True(f.WaitFor(() => Rows("orderReportGridView").Count(r => r["executestatus"] == "全部成交") == 4, 10));
+            Assert.True(Monitored(() => Status(code)[3] == "停損"));
+            Assert.True(f.WaitFor(() => Filled() == 4, 10));
             Assert.Contains(Rows("orderReportGridView"), r => r["commoditycode"] == "TMFI7" && r["side"] == "S" && r["dealprice"] == "21890");
             Assert.Contains(Rows("orderReportGridView"), r => r["commoditycode"] == "TX122500I7" && r["side"] == "B");
             Assert.Equal(new[] { 2, 2 }, new[] { "TMFI7", "TX122500I7" }.Select(s => Rows("orderReportGridView").Count(r => r["commoditycode"] == s)));
@@ -326,12 +323,12 @@ namespace CoveredTrader.Tests
             f.Ui(() => Get<CheckBox>("chkExecuteTest").Checked = true);
             Quote(Fut, 22000); Quote(Call, 30);
             string code = Run(9000, -9000, (Call, -1, 30), (Fut, 1, 22000), (Fut, 1, 22100));
-            Assert.True(Monitored(() => Orders().Count == 2), Dump());
+            Assert.True(Monitored(() => Orders().Count == 2));
 
             // the timer loop reads the due dates of the running legs from the contracts
             f.Ui(() => Get<CheckBox>("chkDueOut").Checked = true);
             Assert.True(f.WaitFor(() => f.Get<DateTime>("optDueDataTime") == DateTime.Today.AddDays(-1), 10));
-            Assert.True(Monitored(() => Status(code)[3] == "到期"), Dump());
+            Assert.True(Monitored(() => Status(code)[3] == "到期"));
             Assert.Equal(new[] { "B TMFI7 1 O", "S TX122500I7 1 O", "S TMFI7 1 C" }, Orders().Select(Order));
         }
 
@@ -355,9 +352,9 @@ namespace CoveredTrader.Tests
 
             // filled at 22050, then 22100: P&L 500
             Quote(Fut, 22050);
-            Assert.True(Monitored(() => Rows().All(r => r["contract"] == string.Empty || r["dealtime"] != string.Empty)), Dump());
+            Assert.True(Monitored(() => Rows().All(r => r["contract"] == string.Empty || r["dealtime"] != string.Empty)));
             Quote(Fut, 22100);
-            Assert.True(Monitored(() => Get<TextBox>("txProLos").Text == "500"), Dump());
+            Assert.True(Monitored(() => Get<TextBox>("txProLos").Text == "500"));
 
             Setup(0, "500");
             Assert.Equal("停利須設定大於當前損益之數字", Message());
@@ -399,7 +396,7 @@ namespace CoveredTrader.Tests
             Assert.False(Monitored(() => Orders().Count > 0, 3));
             Click("btnRunStop_Click");
             Assert.Equal("暫停", f.Ui(() => Get<Button>("btnRunStop").Text));
-            Assert.True(Monitored(() => Orders().Count > 0), Dump());
+            Assert.True(Monitored(() => Orders().Count > 0));
         }
 
         [Fact]
@@ -410,7 +407,7 @@ namespace CoveredTrader.Tests
             f.Ui(() => Get<CheckBox>("chkExecuteTest").Checked = true);
             Quote(Fut, 22000); Quote(Call, 30);
             string code = Run(9000, -9000, (Call, -1, 30), (Fut, 1, 22000), (Fut, 1, 22100));
-            Assert.True(Monitored(() => Orders().Count == 2), Dump());
+            Assert.True(Monitored(() => Orders().Count == 2));
 
             Assert.False(f.Ui(() => Get<Button>("btnRelease").Enabled));
             f.Ui(() => Get<CheckBox>("chkRelease").Checked = true);
@@ -463,7 +460,7 @@ namespace CoveredTrader.Tests
             Contracts();
             f.Ui(() => Get<CheckBox>("chkExecuteTest").Checked = true);
             Quote(Fut, 22000); Quote(Call, 30); Quote(Put, 20);
-            Assert.True(Monitored(() => Orders().Any(o => Order(o) == "S TMFI7 1 O")), Dump());
+            Assert.True(Monitored(() => Orders().Any(o => Order(o) == "S TMFI7 1 O")));
             f.Ui(() => { Get<CheckBox>("chkAutoExecute").Checked = false; f.Call("iniFiles_Write"); });
         }
 
