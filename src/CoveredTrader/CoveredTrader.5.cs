@@ -300,7 +300,6 @@ namespace CoveredTrader
         {
             // No connection is attempted with a blank ID or password. Both are trimmed before use.
             if (txId.Text.Trim().Equals(string.Empty) || txPw.Text.Trim().Equals(string.Empty)) { Log("請確認連線之身分密碼"); return; }
-            _logWritter.Start(DateTime.Today.ToString("yyyyMMdd"), $"{FileDir}\\{"CoveredLogFile"}");
             LANMEVIKProcess.Connect(txId.Text.Trim(), txPw.Text.Trim());
             disableUserSetup();
         }

@@ -37,8 +37,7 @@ namespace Foundation.Log
                 Directory.CreateDirectory(_logDirectory);
             }
             // Each instance has only one writer thread, so repeated Start calls just reopen the
-            // file for the given date; a Start after Stop writes again.
-            _shouldStop = false;
+            // file for the given date.
             if (_trdWrite == null)
             {
                 _trdWrite = new Thread(WriteLog);
