@@ -23,7 +23,7 @@ namespace CoveredTrader
         private delegate void DoSetDepthGrid(double cp);
 
         /// <summary>
-        /// Runs as an endless loop on a background thread after the first tick; each pass sleeps 500 ms,
+        /// Runs as an endless loop on the UI thread after the first tick; each pass waits 500 ms,
         /// so timecount advances about twice per second and every per-tick rule below is counted in
         /// half-second steps.
         /// </summary>
@@ -380,8 +380,8 @@ namespace CoveredTrader
                 nOldTime = currentDateTime;
                 nTime = nCurrTime;
 
-                // Thread.Sleep blocks the loop's thread for the whole half second between passes.
-                Thread.Sleep(500);  //0.5秒              
+                // The half second between passes is awaited, so the UI thread keeps handling messages.
+                await Task.Delay(500);  //0.5秒              
             }
         }
     }

@@ -726,9 +726,10 @@ namespace CoveredTrader
             this.plHoldStatus.Name = "plHoldStatus";
             this.plHoldStatus.Size = new Size(620, 836);
             // 
-            // tmTimer 主迴圈只執行一次 (載入完成後啟動)，在背景執行緒上執行
+            // tmTimer 主迴圈只執行一次 (載入完成後啟動)，在 UI 執行緒上執行
             // 
             this.tmTimer.AutoReset = false;
+            this.tmTimer.SynchronizingObject = this;
             this.tmTimer.Interval = 1000D;
             this.tmTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.tmTimer_Tick);
             // 
