@@ -133,9 +133,9 @@ namespace MdcCSApi
             }
         }
 
-        // Every request only queues its work here; the feed thread runs it, so the fields below
-        // are touched by that thread alone.
-        private readonly BlockingCollection<Action> events = new BlockingCollection<Action>();
+        // Every request only queues its work here with the time its answer is due; the feed
+        // thread runs it, so the fields below are touched by that thread alone.
+        private readonly BlockingCollection<Tuple<DateTime, Action>> events = new BlockingCollection<Tuple<DateTime, Action>>();
         private Dictionary<string, Item> items = new Dictionary<string, Item>();
         // Subscribed codes with the tick position last sent for each.
         private readonly Dictionary<string, int> subscribed = new Dictionary<string, int>();
@@ -149,12 +149,12 @@ namespace MdcCSApi
         public void Start(string server, string id, string pw, object reserved)
         {
             ConnectionState state = string.IsNullOrEmpty(id) ? ConnectionState.Error : ConnectionState.Verified;
-            events.Add(() => OnConnectionState(state, state.ToString()));
+            Post(() => OnConnectionState(state, state.ToString()));
         }
 
         public void CommodityRequest(uint requestId, object reserved1, object reserved2, object reserved3)
         {
-            events.Add(() =>
+            Post(() =>
             {
                 CommodityResponse response = new CommodityResponse() { Commoditys = new Commodity[0] };
                 try
@@ -175,7 +175,7 @@ namespace MdcCSApi
 
         public void QuotationRequest(uint requestId, string exchange, string[] commodities)
         {
-            events.Add(() => OnQuotationResponse(requestId, new QuotationResponse()
+            Post(() => OnQuotationResponse(requestId, new QuotationResponse()
             {
                 Quotations = commodities.Where(items.ContainsKey).Select(p => Quote(items[p], Position(items[p]))).ToArray()
             }));
@@ -183,7 +183,7 @@ namespace MdcCSApi
 
         public void QuotationSubscribe(string exchange, string[] commodities, QuotationType type)
         {
-            events.Add(() =>
+            Post(() =>
             {
                 foreach (string code in commodities.Where(items.ContainsKey))
                 {
@@ -199,7 +199,7 @@ namespace MdcCSApi
 
         public void QuotationUnsubscribe(string exchange, string[] commodities, QuotationType type)
         {
-            events.Add(() =>
+            Post(() =>
             {
                 foreach (string code in commodities)
                     subscribed.Remove(code);
@@ -208,7 +208,7 @@ namespace MdcCSApi
 
         public void Close()
         {
-            events.Add(() =>
+            Post(() =>
             {
                 subscribed.Clear();
                 items = new Dictionary<string, Item>();
@@ -225,18 +225,28 @@ namespace MdcCSApi
         protected virtual void OnQuotationChange(Mdcs_Quotation Quotation, QuotationState State) { }
 
         /// <summary>
-        /// Feed thread: runs the queued requests and, once per interval, sends every subscribed
-        /// code whose tick position has moved.
+        /// Queues a request; like an answer over the network it comes 50 ms later, never before
+        /// the call that asked for it has returned.
+        /// </summary>
+        private void Post(Action action)
+        {
+            events.Add(Tuple.Create(DateTime.Now.AddMilliseconds(50), action));
+        }
+
+        /// <summary>
+        /// Feed thread: runs the queued requests when due and, once per interval, sends every
+        /// subscribed code whose tick position has moved.
         /// </summary>
         private void Run()
         {
             DateTime next = DateTime.Now;
             while (true)
             {
-                Action action;
-                if (events.TryTake(out action, (int)Math.Max((next - DateTime.Now).TotalMilliseconds, 0)))
+                Tuple<DateTime, Action> request;
+                if (events.TryTake(out request, (int)Math.Max((next - DateTime.Now).TotalMilliseconds, 0)))
                 {
-                    Raise(action);
+                    Thread.Sleep((int)Math.Max((request.Item1 - DateTime.Now).TotalMilliseconds, 0));
+                    Raise(request.Item2);
                     continue;
                 }
 
