@@ -48,13 +48,16 @@ namespace CoveredTrader
         {
             try
             {
-                // Only a "Complete" status marks the link live, clears the price and depth caches,
-                // and asks for the contract list. Other statuses are only reported.
+                // Only a "Complete" status marks the link live, clears the price and depth caches
+                // and the subscribed lists, and asks for the contract list. Other statuses are
+                // only reported.
                 if(status == "Complete")
                 {
                     chkSessLink = true;
                     dicPreClose = new Dictionary<string, BasicPrice>();
                     dicDealDepth = new ConcurrentDictionary<string, JsonDepth>();
+                    futSubList.Clear();
+                    optSubList.Clear();
                     coveredMethod.MdcProcess(status);
 
                     MdcCommodityRequest();
