@@ -551,6 +551,10 @@ namespace CoveredTrader.Tests
             {
                 f.Set("is_Exit", false);
                 LANMEVIKProcess.setExit(false);
+                // the exit stopped the file log for good: the shared form gets a new writer
+                var writer = new Foundation.Log.LogWritter("_coveredLog.txt");
+                writer.Start(DateTime.Today.ToString("yyyyMMdd"), $"{f.Get<string>("FileDir")}\\CoveredLogFile");
+                f.Set("_logWritter", writer);
                 f.Ui(() => { Get<DateTimePicker>("dtExitTime").Value = picked; f.Call("catchStrategyDate"); });
             }
         }
