@@ -44,6 +44,7 @@ namespace CoveredTrader.Tests
         /// </summary>
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("MDC_QUOTE_FILE", null);
             if (!f.Get<bool>("is_Link"))
                 return;
             f.Ui(() => f.Call("btnDislink_Click", null, null));
@@ -77,8 +78,8 @@ namespace CoveredTrader.Tests
                 f.Get<NumericUpDown>("numTouchPrice").Value = 0;
             });
 
-            f.Set("is_Login", true);
             Environment.SetEnvironmentVariable("MDC_QUOTE_FILE", QuoteFile);
+            f.Set("is_Login", true);
             MdcDetail.MdcStart("B123456789", "5678");
             Assert.True(f.WaitLog("交易商品下載完成", 20));
             if (!months)
