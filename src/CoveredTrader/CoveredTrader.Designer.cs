@@ -277,6 +277,7 @@ namespace CoveredTrader
             this.label27.Name = "label27";
             this.label27.Text = "期貨";
             this.cbFutures.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.cbFutures.Enabled = false;
             this.cbFutures.Location = new Point(38, 4);
             this.cbFutures.Name = "cbFutures";
             this.cbFutures.Size = new Size(125, 22);
@@ -286,6 +287,7 @@ namespace CoveredTrader
             this.label12.Name = "label12";
             this.label12.Text = "月份";
             this.cbFutYM.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.cbFutYM.Enabled = false;
             this.cbFutYM.Location = new Point(203, 4);
             this.cbFutYM.Name = "cbFutYM";
             this.cbFutYM.Size = new Size(82, 22);
@@ -574,6 +576,7 @@ namespace CoveredTrader
             this.label3.Name = "label3";
             this.label3.Text = "選擇權";
             this.cbOption.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.cbOption.Enabled = false;
             this.cbOption.Location = new Point(50, 3);
             this.cbOption.Name = "cbOption";
             this.cbOption.Size = new Size(125, 22);
@@ -583,6 +586,7 @@ namespace CoveredTrader
             this.label4.Name = "label4";
             this.label4.Text = "月份";
             this.cbOptYM.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.cbOptYM.Enabled = false;
             this.cbOptYM.Location = new Point(215, 3);
             this.cbOptYM.Name = "cbOptYM";
             this.cbOptYM.Size = new Size(90, 22);
