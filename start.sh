@@ -6,6 +6,10 @@ dotnet build src/CoveredTrader/CoveredTrader.csproj -v q -nologo
 export MONO_IOMAP=all
 # Selenium Manager 只找本機的 chromedriver 與 chromium，不上網下載
 export SE_OFFLINE=true
+# Chromium 以 root 執行需要 --no-sandbox：Debian 的 /usr/bin/chromium 只從 /etc/chromium.d/ 取得 CHROMIUM_FLAGS
+if [ "$(id -u)" = 0 ] && [ -d /etc/chromium.d ]; then
+    echo 'export CHROMIUM_FLAGS="$CHROMIUM_FLAGS --no-sandbox"' > /etc/chromium.d/no-sandbox
+fi
 app=src/CoveredTrader/bin/Debug/net48/CoveredTrader.exe
 # 授權伺服器替身 (stubs/LicenceServer) 與程式一起啟動，程式結束後停止
 sh stubs/LicenceServer/licence-server.sh start
