@@ -539,6 +539,13 @@ namespace CoveredTrader
         private void unDisplayCovered()
         {
             is_ViewExecute = false;
+            // The polling loop calls this from a pool thread; the grid's rows are cleared on the
+            // UI thread, which may be writing them at the same time.
+            if (coveredGridView.InvokeRequired)
+            {
+                coveredGridView.Invoke(new MethodInvoker(unDisplayCovered));
+                return;
+            }
             txProfit.Text = string.Empty;
             txLoss.Text = string.Empty;
             clearCoveredView();
