@@ -125,7 +125,8 @@ namespace CoveredTrader.Tests
 
         /// <summary>
         /// An option month settling `left` from now, its ladder quoted around 17000, the rates
-        /// given, then calculateSrv run as the main loop runs it (off the UI thread).
+        /// given, then calculateSrv started as the main loop starts it: on the UI thread, which
+        /// stays free to run its continuation while the test thread waits.
         /// </summary>
         (string label, List<List<string>> srvList, int boxLines) RunSrv(TimeSpan left, List<double> rates)
         {
@@ -146,7 +147,7 @@ namespace CoveredTrader.Tests
                 f.Set("srvList", new List<List<string>>());
                 f.Ui(() => { f.Get<Label>("lbSRV").Text = "--"; f.Get<ListBox>("srvBox").Items.Clear(); });
 
-                Assert.True(((Task)f.Call("calculateSrv")).Wait(30000));
+                Assert.True(f.Ui(() => (Task)f.Call("calculateSrv")).Wait(30000));
                 // lbSRV is set through BeginInvoke: a round trip through the UI thread lets it land
                 return (f.Ui(() => f.Get<Label>("lbSRV").Text), f.Get<List<List<string>>>("srvList"), f.Ui(() => f.Get<ListBox>("srvBox").Items.Count));
             }
