@@ -13,7 +13,9 @@ namespace CoveredTrader
         static string sysid = "SINOPAC";
         static string CaDllName_ = "./SinoPacSorApiCA.dll";
         static SorApi.Accs Accs_ = new SorApi.Accs();
-        static UInt32 ReqSeqNo_ = 0;
+        // Orders and cancels are sent from several threads, so the number is raised with
+        // Interlocked and sent as UInt32.
+        static int ReqSeqNo_ = 0;
         static int QuerySeqID_ = 0;
         static SorApi.SorClient SorClient_ = null;
 
@@ -1192,9 +1194,10 @@ namespace CoveredTrader
                     var oTable = SorClient_.SgnResult.NameTable("REQ:TwsNew");
                     var sID = oTable.Properties.Get("ID");
 
+                    // Stock orders are signed with the stock account's certificate.
                     SorApi.Acc sgnAcc = null;
-                    var faNo = faccNo;
-                    // TryGetValue leaves sgnAcc null when faccNo is not among the signed accounts.
+                    var faNo = saccNo;
+                    // TryGetValue leaves sgnAcc null when saccNo is not among the signed accounts.
                     Accs_.TryGetValue(faNo, out sgnAcc);
 
                     // Make request string
@@ -1222,7 +1225,7 @@ namespace CoveredTrader
                     // ReqSeqNo_ rises by one per order or cancel sent, and UInt32 wraps after
                     // 4294967295 in unchecked code. The number is written right after the "-----"
                     // prefix.
-                    SorClient_.SendSorRequest(129, $"-----{++ReqSeqNo_}{requestString}");
+                    SorClient_.SendSorRequest(129, $"-----{(uint)System.Threading.Interlocked.Increment(ref ReqSeqNo_)}{requestString}");
                     coveredMethod.OrderProcess($"TwsOrder Record: {requestString}");
                 }
                 catch (Exception ex)
@@ -1267,7 +1270,7 @@ namespace CoveredTrader
                     // with digital sign
                     string requestString = SorApi.OrdTable.MakeRequestString(tmpStrList, sID, sgnAcc,
                         oTable.Fields.NameFieldIndex("DigSgn"));
-                    SorClient_.SendSorRequest(129, $"-----{++ReqSeqNo_}{requestString}");
+                    SorClient_.SendSorRequest(129, $"-----{(uint)System.Threading.Interlocked.Increment(ref ReqSeqNo_)}{requestString}");
                     coveredMethod.OrderProcess($"TwfOrder Record: {requestString}");
                 }
                 catch (Exception ex)
@@ -1316,7 +1319,7 @@ namespace CoveredTrader
                     // with digital sign
                     string requestString = SorApi.OrdTable.MakeRequestString(tmpStrList, sID, sgnAcc,
                         oTable.Fields.NameFieldIndex("DigSgn"));
-                    SorClient_.SendSorRequest(129, $"-----{++ReqSeqNo_}{requestString}");
+                    SorClient_.SendSorRequest(129, $"-----{(uint)System.Threading.Interlocked.Increment(ref ReqSeqNo_)}{requestString}");
                     coveredMethod.OrderProcess($"FrfOrder Record: {requestString}");
                 }
                 catch (Exception ex)
@@ -1412,7 +1415,7 @@ namespace CoveredTrader
                     oTable.Fields.NameFieldIndex("DigSgn"));
                 // The cancel is sent as request type 132 and uses the same sequence counter as
                 // orders.
-                SorClient_.SendSorRequest(132, $"-----{++ReqSeqNo_}{tmpString}");
+                SorClient_.SendSorRequest(132, $"-----{(uint)System.Threading.Interlocked.Increment(ref ReqSeqNo_)}{tmpString}");
             }
             catch (Exception ex) { coveredMethod.Log($"CancelOrder Exception: {ex.Message}"); }
         }
