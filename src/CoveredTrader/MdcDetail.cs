@@ -456,10 +456,14 @@ namespace CoveredTrader
                     double q_avg = (baseCb + baseCa + basePb + basePa) / 4.0;
 
                     // 共同履約價
+                    // At either end of the list DeltaK is the one-sided gap, as for the other
+                    // strikes.
                     QuoteData base_q = new QuoteData()
                     {
                         Contract = 1.0 * viewStrikeList[basePos],
-                        DeltaK = 1.0 * (viewStrikeList[basePos + 1] - viewStrikeList[basePos - 1]) / 2,
+                        DeltaK = basePos == 0 ? 1.0 * (viewStrikeList[1] - viewStrikeList[0]) :
+                            basePos == viewStrikeList.Count - 1 ? 1.0 * (viewStrikeList[basePos] - viewStrikeList[basePos - 1]) :
+                            1.0 * (viewStrikeList[basePos + 1] - viewStrikeList[basePos - 1]) / 2,
                         QuoteK = q_avg
                     };
 

@@ -395,10 +395,10 @@ namespace CoveredTrader
             // Nothing is sent when neither deal nor depth data is present or updated.
             if (ExitsDeal || ExitsDepth)//1檔報價變動+＋回報成交
             {
-                // The snapshot is built on a thread-pool task to keep the callback short. Tasks
-                // for successive quotes may finish out of order, and the quotation object is read
-                // after the callback returns.
-                Task.Run(() => QuotationChange(Quotation));
+                // The snapshot is built inside the callback, while the library's quotation object
+                // holds this update, and stored in arrival order; the work on it runs later on a
+                // thread-pool task (MdcDealDepth).
+                QuotationChange(Quotation);
             }
         }
 
