@@ -31,6 +31,8 @@ namespace Foundation.Log
         public void Start(string tradingDate, string logDirectory)
         {
             _logDirectory = logDirectory;
+            // A writer started again after Stop writes again.
+            _shouldStop = false;
 
             if (!Directory.Exists(_logDirectory))
             {
@@ -82,7 +84,8 @@ namespace Foundation.Log
             // later call succeeds.
             try
             {
-                lock (_logQueue) // 应由其他线程调用
+                // The writer thread writes under the same lock, so the file is not closed under it.
+                lock (_writterLock) // 应由其他线程调用
                 {
                     if (_writter != null)
                     {
@@ -174,28 +177,34 @@ namespace Foundation.Log
                     _logQueue.Clear();
                 }
 
-                foreach (string log in logs)
+                lock (_writterLock)
                 {
-                    // Lines taken from the queue while no file is open are discarded, not
-                    // re-queued.
-                    if (_writter != null)
+                    foreach (string log in logs)
                     {
-                        try
+                        // Lines taken from the queue while no file is open are discarded, not
+                        // re-queued.
+                        if (_writter != null)
                         {
-                            _writter.Write(log);
-                        }
-                        catch (Exception)
-                        {
+                            try
+                            {
+                                _writter.Write(log);
+                            }
+                            catch (Exception)
+                            {
 
+                            }
                         }
                     }
                 }
             }
 
-            if(_writter!=null)
+            lock (_writterLock)
             {
-                _writter.Close();
-                _writter = null;
+                if(_writter!=null)
+                {
+                    _writter.Close();
+                    _writter = null;
+                }
             }
             _trdWrite = null;
         }
@@ -204,6 +213,7 @@ namespace Foundation.Log
         private const string LogFileTail = "_coveredLog.log";
        
         private StreamWriter _writter;
+        private readonly object _writterLock = new object();
         /// <summary>
         /// Defaults to the constructing thread, which for DefaultWritter is whichever thread first
         /// touches the class. SetMainThreadID overrides it.
