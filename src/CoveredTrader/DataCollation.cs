@@ -86,18 +86,20 @@ namespace CoveredTrader
                         command.CommandText = "SELECT * FROM ExecuteStatus;";
                         try
                         {
-                            var reader = command.ExecuteReader();
-                            while (reader.Read())
+                            using (var reader = command.ExecuteReader())
                             {
-                                // ToString on a NULL column gives an empty string, so NULL and
-                                // blank release times both count as unreleased.
-                                if (reader["nReleaseTime"].ToString().Trim().Equals(String.Empty))
+                                while (reader.Read())
                                 {
-                                    // 尚未被解除
-                                    activeCodeList.Add(reader["nCoveredCode"].ToString().Trim());
+                                    // ToString on a NULL column gives an empty string, so NULL and
+                                    // blank release times both count as unreleased.
+                                    if (reader["nReleaseTime"].ToString().Trim().Equals(String.Empty))
+                                    {
+                                        // 尚未被解除
+                                        activeCodeList.Add(reader["nCoveredCode"].ToString().Trim());
+                                    }
                                 }
+                                reader.Close();
                             }
-                            reader.Close();
                         }
                         catch (Exception e)
                         {
@@ -119,26 +121,28 @@ namespace CoveredTrader
                             command.Parameters.AddWithValue("nCoveredCode", activeCodeList[0]);
                             try
                             {
-                                var reader = command.ExecuteReader();
-                                while (reader.Read())
+                                using (var reader = command.ExecuteReader())
                                 {
-                                    // int.Parse and double.Parse follow the current culture and
-                                    // throw on a malformed value, which drops that row and all
-                                    // rows after it into the catch.
-                                    CoveredStrategy iItemToAdd = new CoveredStrategy()
+                                    while (reader.Read())
                                     {
-                                        CoveredCode = reader["nCoveredCode"].ToString().Trim(),
-                                        ContractCode = reader["nContractCode"].ToString().Trim(),
-                                        Side = int.Parse(reader["nSide"].ToString().Trim()),
-                                        EntrustDeal = double.Parse(reader["nEntrustDeal"].ToString().Trim()),
-                                        Guid = reader["nGuid"].ToString().Trim(),
-                                        DealTime = reader["nDealTime"].ToString().Trim(),
-                                        SetupProfit = int.Parse(reader["nSetupProfit"].ToString().Trim()),
-                                        SetupLoss = int.Parse(reader["nSetupLoss"].ToString().Trim())
-                                    };
-                                    returnSQlIst.Add(iItemToAdd);
+                                        // int.Parse and double.Parse follow the current culture and
+                                        // throw on a malformed value, which drops that row and all
+                                        // rows after it into the catch.
+                                        CoveredStrategy iItemToAdd = new CoveredStrategy()
+                                        {
+                                            CoveredCode = reader["nCoveredCode"].ToString().Trim(),
+                                            ContractCode = reader["nContractCode"].ToString().Trim(),
+                                            Side = int.Parse(reader["nSide"].ToString().Trim()),
+                                            EntrustDeal = double.Parse(reader["nEntrustDeal"].ToString().Trim()),
+                                            Guid = reader["nGuid"].ToString().Trim(),
+                                            DealTime = reader["nDealTime"].ToString().Trim(),
+                                            SetupProfit = int.Parse(reader["nSetupProfit"].ToString().Trim()),
+                                            SetupLoss = int.Parse(reader["nSetupLoss"].ToString().Trim())
+                                        };
+                                        returnSQlIst.Add(iItemToAdd);
+                                    }
+                                    reader.Close();
                                 }
-                                reader.Close();
                             }
                             catch (Exception e)
                             {
@@ -394,24 +398,26 @@ namespace CoveredTrader
                         command.CommandText = "SELECT * FROM ExecuteStatus;";
                         try
                         {
-                            var reader = command.ExecuteReader();
-                            while (reader.Read())
+                            using (var reader = command.ExecuteReader())
                             {
-                                int iDate = int.Parse(reader["nDate"].ToString().Trim());
-                                if (iDate >= sBeginDate && iDate <= sFinalDate)
+                                while (reader.Read())
                                 {
-                                    ExecuteStatus iItemToAdd = new ExecuteStatus()
+                                    int iDate = int.Parse(reader["nDate"].ToString().Trim());
+                                    if (iDate >= sBeginDate && iDate <= sFinalDate)
                                     {
-                                        nDate = reader["nDate"].ToString().Trim(),
-                                        nTime = reader["nTime"].ToString().Trim(),
-                                        nCoveredCode = reader["nCoveredCode"].ToString().Trim(),
-                                        nReleaseTime = reader["nReleaseTime"].ToString().Trim(),
-                                        nMemo = reader["nMemo"].ToString().Trim()
-                                    };
-                                    returnSQlIst.Add(iItemToAdd);
+                                        ExecuteStatus iItemToAdd = new ExecuteStatus()
+                                        {
+                                            nDate = reader["nDate"].ToString().Trim(),
+                                            nTime = reader["nTime"].ToString().Trim(),
+                                            nCoveredCode = reader["nCoveredCode"].ToString().Trim(),
+                                            nReleaseTime = reader["nReleaseTime"].ToString().Trim(),
+                                            nMemo = reader["nMemo"].ToString().Trim()
+                                        };
+                                        returnSQlIst.Add(iItemToAdd);
+                                    }
                                 }
+                                reader.Close();
                             }
-                            reader.Close();
                         }
                         catch (Exception e)
                         {
@@ -446,28 +452,30 @@ namespace CoveredTrader
                         command.CommandText = "SELECT * FROM CoveredStrategy;";
                         try
                         {
-                            var serchReader = command.ExecuteReader();
-                            while (serchReader.Read())
+                            using (var serchReader = command.ExecuteReader())
                             {
-                                // The lambda captures the reader, so it compares against the
-                                // current row on each pass.
-                                if (coveredCodeList.Exists(p => p.Equals(serchReader["nCoveredCode"].ToString().Trim())))
+                                while (serchReader.Read())
                                 {
-                                    CoveredStrategy iItemToAdd = new CoveredStrategy()
+                                    // The lambda captures the reader, so it compares against the
+                                    // current row on each pass.
+                                    if (coveredCodeList.Exists(p => p.Equals(serchReader["nCoveredCode"].ToString().Trim())))
                                     {
-                                        CoveredCode = serchReader["nCoveredCode"].ToString().Trim(),
-                                        ContractCode = serchReader["nContractCode"].ToString().Trim(),
-                                        Side = int.Parse(serchReader["nSide"].ToString().Trim()),
-                                        EntrustDeal = double.Parse(serchReader["nEntrustDeal"].ToString().Trim()),
-                                        Guid = serchReader["nGuid"].ToString().Trim(),
-                                        DealTime = serchReader["nDealTime"].ToString().Trim(),
-                                        SetupProfit = int.Parse(serchReader["nSetupProfit"].ToString().Trim()),
-                                        SetupLoss = int.Parse(serchReader["nSetupLoss"].ToString().Trim())
-                                    };
-                                    returnSQlIst.Add(iItemToAdd);
+                                        CoveredStrategy iItemToAdd = new CoveredStrategy()
+                                        {
+                                            CoveredCode = serchReader["nCoveredCode"].ToString().Trim(),
+                                            ContractCode = serchReader["nContractCode"].ToString().Trim(),
+                                            Side = int.Parse(serchReader["nSide"].ToString().Trim()),
+                                            EntrustDeal = double.Parse(serchReader["nEntrustDeal"].ToString().Trim()),
+                                            Guid = serchReader["nGuid"].ToString().Trim(),
+                                            DealTime = serchReader["nDealTime"].ToString().Trim(),
+                                            SetupProfit = int.Parse(serchReader["nSetupProfit"].ToString().Trim()),
+                                            SetupLoss = int.Parse(serchReader["nSetupLoss"].ToString().Trim())
+                                        };
+                                        returnSQlIst.Add(iItemToAdd);
+                                    }
                                 }
+                                serchReader.Close();
                             }
-                            serchReader.Close();
                         }
                         catch (Exception e)
                         {
