@@ -278,15 +278,14 @@ namespace CoveredTrader
                         {
                             foreach (DataGridViewRow row in coveredGridView.Rows)
                             {
-                                // Reads each cell's Value with ToString, so rows whose contract or
-                                // dealtime cell is null are not handled by this status pass.
-                                if (!string.IsNullOrEmpty(row.Cells["contract"].Value.ToString().Trim()))
+                                // A contract or dealtime cell that was never set counts as empty.
+                                if (!string.IsNullOrEmpty(row.Cells["contract"].Value?.ToString().Trim()))
                                 {
                                     row.Cells["execute"].Style.ForeColor = Color.Gray;
                                     if (contractList.Exists(p => p.ContractCode.Equals(row.Cells["contract"].Value.ToString().Trim())))
                                     {
                                         //已成交過執行交易內容
-                                        if (!string.IsNullOrEmpty(row.Cells["dealtime"].Value.ToString().Trim()))
+                                        if (!string.IsNullOrEmpty(row.Cells["dealtime"].Value?.ToString().Trim()))
                                         {
                                             row.Cells["execute"].Value = "已執行";
                                         }

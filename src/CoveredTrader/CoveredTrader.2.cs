@@ -23,15 +23,16 @@ namespace CoveredTrader
     public partial class CoveredTrader : Form
     {
         /// <summary>
-        /// Rebuilds every grid from scratch. Each old grid is removed from its panel before a new
-        /// one is created and added, so calling this again replaces the grids rather than stacking
-        /// them. Event handlers are attached only to the new instances.
+        /// Rebuilds every grid from scratch. Each old grid is removed from its panel and disposed
+        /// before a new one is created and added, so calling this again replaces the grids rather
+        /// than stacking them. Event handlers are attached only to the new instances.
         /// </summary>
         public void initalGridView()
         {
             #region PriceDiv
             //指定GridView之名稱
             plPriceDivGrid.Controls.Remove(pricedivGridView);
+            pricedivGridView.Dispose();
             pricedivGridView = new DataGridView();
             List<DataGridViewColumn> pricedivGridColumnList = new List<DataGridViewColumn>();
             // The column count comes from pricedivGridName. pricedivGridText and pricedivGridWidth
@@ -100,6 +101,7 @@ namespace CoveredTrader
 
             #region FuturesGridView
             plFuturesGrid.Controls.Remove(futuresGridView);
+            futuresGridView.Dispose();
             futuresGridView = new DataGridView();
             List<DataGridViewColumn> futuresGridColumnList = new List<DataGridViewColumn>();
             // futuresGridText and futuresGridWidth must be at least as long as futuresGridName.
@@ -158,6 +160,7 @@ namespace CoveredTrader
 
             #region CoveredGridView
             plCoveredGrid.Controls.Remove(coveredGridView);
+            coveredGridView.Dispose();
             coveredGridView = new DataGridView();
             List<DataGridViewColumn> coveredGridColumnList = new List<DataGridViewColumn>();
             // coveredGridText and coveredGridWidth must be at least as long as coveredGridName.
@@ -214,6 +217,7 @@ namespace CoveredTrader
             #region OptionGridView
             //指定GridView之名稱
             plOptionGrid.Controls.Remove(optionGridView);
+            optionGridView.Dispose();
             optionGridView = new DataGridView();
             optionGridView.Dock = DockStyle.Fill;
             optionGridView.ColumnHeadersDefaultCellStyle.Font = new Font("微軟正黑體", 9f);
@@ -283,6 +287,7 @@ namespace CoveredTrader
 
             #region StatusGridView
             plExecuteStatus.Controls.Remove(statusGridView);
+            statusGridView.Dispose();
             statusGridView = new DataGridView();
             statusGridView.Dock = DockStyle.Fill;
             statusGridView.ColumnHeadersDefaultCellStyle.Font = new Font("微軟正黑體", 9f);
@@ -326,6 +331,7 @@ namespace CoveredTrader
 
             #region RecordGridView
             plCoveredRecord.Controls.Remove(recordGridView);
+            recordGridView.Dispose();
             recordGridView = new DataGridView();
             recordGridView.Dock = DockStyle.Fill;
             recordGridView.ColumnHeadersDefaultCellStyle.Font = new Font("微軟正黑體", 9f);
@@ -365,6 +371,7 @@ namespace CoveredTrader
 
             #region OrderReportGridView
             plOrderReport.Controls.Remove(orderReportGridView);
+            orderReportGridView.Dispose();
             orderReportGridView = new DataGridView();
             orderReportGridView.Dock = DockStyle.Fill;
             orderReportGridView.ColumnHeadersDefaultCellStyle.Font = new Font("微軟正黑體", 9f);
@@ -418,6 +425,7 @@ namespace CoveredTrader
 
             #region HoldStatusGridView
             plHoldStatus.Controls.Remove(holdStatusGridView);
+            holdStatusGridView.Dispose();
             holdStatusGridView = new DataGridView();
             holdStatusGridView.Dock = DockStyle.Fill;
             holdStatusGridView.ColumnHeadersDefaultCellStyle.Font = new Font("微軟正黑體", 9f);

@@ -57,9 +57,10 @@ namespace CoveredTrader
             if (atm != -1)
             {
                 // The window covers halfRow strikes below the first strike at or above cp and
-                // halfRow - 1 above it. No bounds check: atm < halfRow, or fewer than halfRow
-                // strikes above atm, makes depthViewList[k] throw.
-                for (int k = atm - halfRow; k < atm + halfRow; k++)
+                // halfRow - 1 above it. When cp lies within halfRow strikes of either end, the
+                // window is moved inside the list, so it still fills the ladder if it can.
+                int firstRow = Math.Max(0, Math.Min(atm - halfRow, depthViewList.Count - 2 * halfRow));
+                for (int k = firstRow; k < Math.Min(depthViewList.Count, firstRow + 2 * halfRow); k++)
                 {
                     viewStrikeList.Add(depthViewList[k]);
                     for (int y = 0; y < contractList.Count; y++)
@@ -118,9 +119,9 @@ namespace CoveredTrader
                 string vatm = vrp.ToString(); ;
                 // This row is chosen against lastPrice, not cp. It is the highest strike at or
                 // below lastPrice; when none fits, row 0 (the lowest strike) and atmx 0 are used.
-                for (int l = 0; l < viewStrikeList.Count - 1; l++)
+                for (int l = 0; l < viewStrikeList.Count; l++)
                 {
-                    if (viewStrikeList[l] <= lastPrice && viewStrikeList[l + 1] > lastPrice)
+                    if (viewStrikeList[l] <= lastPrice && (l == viewStrikeList.Count - 1 || viewStrikeList[l + 1] > lastPrice))
                     {
                         atmx = l;
                         vrp = viewStrikeList[l];
@@ -220,19 +221,18 @@ namespace CoveredTrader
                                 int max_fut = 0;
                                 foreach (DataGridViewRow dgv in coveredGridView.Rows)
                                 {
-                                    // Two-part codes are futures rows. Only entries with a price
-                                    // at or above the current floor raise it.
+                                    // Two-part codes are futures rows. The floor is the highest
+                                    // of their rounded prices.
                                     if (dgv.Cells["contract"].Value != null && dgv.Cells["contract"].Value.ToString().Split('.').Length == 2)
                                     {
                                         double fut = 0;
-                                        if (double.TryParse(dgv.Cells["entrustdeal"].Value.ToString(), out fut)
-                                            && fut >= max_fut)
+                                        if (double.TryParse(dgv.Cells["entrustdeal"].Value.ToString(), out fut))
                                         {
                                             // The call floor rounds the futures price plus
                                             // setupFuturesGap up to a multiple of setupExeLevel.
                                             // Example: price 17020, gap 100, level 50 gives
                                             // ceil(17120 / 50) * 50 = 17150.
-                                            max_fut = (int)Math.Ceiling((fut + setupFuturesGap) / setupExeLevel) * setupExeLevel;
+                                            max_fut = Math.Max(max_fut, (int)Math.Ceiling((fut + setupFuturesGap) / setupExeLevel) * setupExeLevel);
                                         }
                                     }
                                 }
@@ -273,20 +273,19 @@ namespace CoveredTrader
                             if (chk_put != -1 && chk_put_split != null)
                             {
                                 // Starts from a large value so the first futures row always sets
-                                // the cap.
+                                // the cap; the cap is the lowest of their rounded prices.
                                 int min_fut = 9999999;
                                 foreach (DataGridViewRow dgv in coveredGridView.Rows)
                                 {
                                     if (dgv.Cells["contract"].Value != null && dgv.Cells["contract"].Value.ToString().Split('.').Length == 2)
                                     {
                                         double fut = 0;
-                                        if (double.TryParse(dgv.Cells["entrustdeal"].Value.ToString(), out fut)
-                                            && fut <= min_fut)
+                                        if (double.TryParse(dgv.Cells["entrustdeal"].Value.ToString(), out fut))
                                         {
                                             // The put cap rounds the futures price minus
                                             // setupFuturesGap down to a multiple of setupExeLevel.
                                             // Example: 17020 - 100 = 16920 gives 16900.
-                                            min_fut = (int)Math.Floor((fut - setupFuturesGap) / setupExeLevel) * setupExeLevel;
+                                            min_fut = Math.Min(min_fut, (int)Math.Floor((fut - setupFuturesGap) / setupExeLevel) * setupExeLevel);
                                         }
                                     }
                                 }
@@ -375,38 +374,59 @@ namespace CoveredTrader
             {
                 if (!string.IsNullOrEmpty(orderReport?.OrdNo))
                 {
-                    bool isUpdate = await Task.Run(() => ProcessReport(orderReport));
-
-                    // Uses the merged entry, whose CommodityCode may come from an earlier report.
-                    // The first three characters must match a known commodity, otherwise the
-                    // merged report is never shown; a code shorter than three characters throws.
-                    if (contractList.Exists(p => p.CommodityCode.Equals(dicOrderReport[orderReport.OrdNo].CommodityCode.Substring(0, 3))))
+                    try
                     {
-                        // Only reports with a deal price change the covered grid. BeginInvoke does
-                        // not wait, so that update may land after the report grid refresh below.
-                        if (dicOrderReport[orderReport.OrdNo].DealPrice != null && !dicOrderReport[orderReport.OrdNo].DealPrice.Equals(string.Empty))
-                        {
-                            _ = coveredGridView.BeginInvoke(new Action
-                            (() => replaceCoveredGrid(double.Parse(dicOrderReport[orderReport.OrdNo].DealPrice), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), dicOrderReport[orderReport.OrdNo].Guid)));
-                        }
+                        bool isUpdate = await Task.Run(() => ProcessReport(orderReport));
 
-                        if (orderReportGridView.InvokeRequired)
+                        // Uses the merged entry, whose CommodityCode may come from an earlier
+                        // report. The first three characters must match a known commodity,
+                        // otherwise the merged report is never shown.
+                        if (contractList.Exists(p => p.CommodityCode.Equals(dicOrderReport[orderReport.OrdNo].CommodityCode.Substring(0, 3))))
                         {
-                            // Invoke blocks this worker until the grid is updated, which keeps
-                            // rows in queue order.
-                            orderReportGridView.Invoke((MethodInvoker)(() => UpdateReportGrid(isUpdate, dicOrderReport[orderReport.OrdNo])));
+                            // Only reports with a deal price change the covered grid. BeginInvoke
+                            // does not wait, so that update may land after the report grid refresh
+                            // below; it takes this report's price and Guid with it.
+                            if (dicOrderReport[orderReport.OrdNo].DealPrice != null && !dicOrderReport[orderReport.OrdNo].DealPrice.Equals(string.Empty))
+                            {
+                                double dealPrice = double.Parse(dicOrderReport[orderReport.OrdNo].DealPrice);
+                                string dealGuid = dicOrderReport[orderReport.OrdNo].Guid;
+                                _ = coveredGridView.BeginInvoke(new Action
+                                (() => replaceCoveredGrid(dealPrice, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), dealGuid)));
+                            }
+
+                            if (orderReportGridView.InvokeRequired)
+                            {
+                                // Invoke blocks this worker until the grid is updated, which keeps
+                                // rows in queue order.
+                                orderReportGridView.Invoke((MethodInvoker)(() => UpdateReportGrid(isUpdate, dicOrderReport[orderReport.OrdNo])));
+                            }
+                            else
+                            {
+                                UpdateReportGrid(isUpdate, dicOrderReport[orderReport.OrdNo]);
+                            }
                         }
-                        else
-                        {
-                            UpdateReportGrid(isUpdate, dicOrderReport[orderReport.OrdNo]);
-                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A report that cannot be shown (a missing or short commodity code) is
+                        // logged, and the worker goes on with the next one.
+                        Log($"viewReportGrid Error: {orderReport.OrdNo} - {ex.Message}");
                     }
                 }
             }
 
-            // The flag is cleared after the loop. A report queued between the last TryDequeue and
-            // this line waits for the next ViewReportGrid call.
-            _isreportProcessing = false;
+            // The flag is cleared under the lock ViewReportGrid checks it with. A report queued
+            // after the last TryDequeue starts the worker again.
+            await _reportsemaphore.WaitAsync();
+            try
+            {
+                _isreportProcessing = !_reportqueue.IsEmpty;
+                if (_isreportProcessing) _ = Task.Run(ProcessReportQueueAsync);
+            }
+            finally
+            {
+                _reportsemaphore.Release();
+            }
         }
 
         private bool ProcessReport(OrderReport orderReport)
@@ -618,10 +638,12 @@ namespace CoveredTrader
             bool isUpdate = false;
             try
             {
-                // A hold is matched on account and commodity; a match updates the row and is not
-                // stored again, so holdStatusList keeps the first object.
-                if (holdStatusList.Exists(p => p.OrderAccount.Equals(holdStatus.OrderAccount) && p.CommodityCode.Equals(holdStatus.CommodityCode)))
+                // A hold is matched on account and commodity; a match updates the row and takes
+                // the place of the stored object, so a rebuild from holdStatusList shows it.
+                int holdIndex = holdStatusList.FindIndex(p => p.OrderAccount.Equals(holdStatus.OrderAccount) && p.CommodityCode.Equals(holdStatus.CommodityCode));
+                if (holdIndex != -1)
                 {
+                    holdStatusList[holdIndex] = holdStatus;
                     isUpdate = true;
                 }
                 else if (!string.IsNullOrEmpty(holdStatus.OrderAccount))
@@ -786,7 +808,8 @@ namespace CoveredTrader
                         BrkNo = null,
                         IvacNo = null,
                         SubacNo = null,
-                        Side = coverHold.Side.Equals("B") ? "S" : coverHold.Side.Equals("S") ? "B" : "E",
+                        // The side text may carry a parenthesised suffix, as the hold grid shows it.
+                        Side = coverHold.Side.Split('(')[0].Equals("B") ? "S" : coverHold.Side.Split('(')[0].Equals("S") ? "B" : "E",
                         Symbol = coverHold.CommodityCode,
                         TIF = "I",
                         PriType = "M",

@@ -193,11 +193,12 @@ namespace CoveredTrader
                             break;
                         }
                     }
-                    // The old option list is handed to MdcOptQuotation before it is replaced by an
-                    // empty list.
+                    // The old option list is handed to MdcOptQuotation, which runs after it is
+                    // replaced by an empty list, so the task takes the old list with it.
                     if (optSubList.Count != 0)
                     {
-                        Task.Run(() => MdcDetail.MdcOptQuotation(optSubList, true));
+                        List<string> oldSubList = optSubList;
+                        Task.Run(() => MdcDetail.MdcOptQuotation(oldSubList, true));
                     }
                     optSubList = new List<string>();
 
@@ -351,8 +352,8 @@ namespace CoveredTrader
 
                 setExecuteColor();
 
-                // Here the preview is tied to coveredStatus, not to whether a strategy exists.
-                is_ViewExecute = !coveredStatus.Equals(string.Empty);
+                // The preview needs a type and is refreshed only when no strategy is running.
+                is_ViewExecute = !coveredStatus.Equals(string.Empty) && !isExistStrategy;
 
                 if (is_Link && is_Login)
                 {

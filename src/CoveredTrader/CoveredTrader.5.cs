@@ -233,8 +233,9 @@ namespace CoveredTrader
         private void getReHold()
         {
             // Both the grid and the list are emptied before the new holdings are requested, so
-            // that old rows do not mix with the reply.
-            holdStatusGridView.Rows.Clear();
+            // that old rows do not mix with the reply. This runs on a pool thread, so the grid is
+            // cleared on the UI thread.
+            holdStatusGridView.Invoke(new MethodInvoker(() => holdStatusGridView.Rows.Clear()));
             holdStatusList.Clear();
             Task.Run(() => { LANMEVIKProcess.getHoldStatus(isSorTWSE, isSorTWF, isSorFRF); });
         }
@@ -561,10 +562,11 @@ namespace CoveredTrader
                 {
                     foreach (DataGridViewRow row in coveredGridView.Rows)
                     {
-                        // Only rows with a contract are taken. The other cells are parsed with
-                        // int.Parse and double.Parse, so a filled contract with an empty or
-                        // non-numeric side, price or deal cell throws.
-                        if (!string.IsNullOrEmpty(row.Cells["contract"]?.Value.ToString().Trim()))
+                        // Only rows with a contract are taken; a contract cell never set is
+                        // skipped. The other cells are parsed with int.Parse and double.Parse, so
+                        // a filled contract with an empty or non-numeric side, price or deal cell
+                        // throws.
+                        if (!string.IsNullOrEmpty(row.Cells["contract"].Value?.ToString().Trim()))
                         {
                             RunProfitLoss runProfitLoss = new RunProfitLoss()
                             {

@@ -43,8 +43,9 @@ namespace CoveredTrader
                     UpdateUI(() => viewFutDepth(jsonDepth), futuresGridView);
 
                     // This throttles the strike scan to at most once per second, because every
-                    // call fetches depth for every strike.
-                    if (DateTime.Compare(DateTime.Now, modifyFixTime.AddSeconds(1)) > 0)
+                    // call fetches depth for every strike. Depth ticks arrive on several threads,
+                    // so a tick that comes while a scan runs skips it.
+                    if (DateTime.Compare(DateTime.Now, modifyFixTime.AddSeconds(1)) > 0 && System.Threading.Interlocked.CompareExchange(ref modifyFixRun, 1, 0) == 0)
                     {
                         // The scan runs off the UI thread. Its result is applied through UpdateUI
                         // after the await.
@@ -53,6 +54,7 @@ namespace CoveredTrader
                             UpdateUI(() => modifyFixPrice(modifyFlag), optionGridView);
 
                         modifyFixTime = DateTime.Now;
+                        modifyFixRun = 0;
                     }
 
                 }
@@ -153,14 +155,12 @@ namespace CoveredTrader
                     string fixPrice = viewStrikeList[fixIdx].ToString();
                     double priceDiff = 9999999;
 
-                    // The loop stops at Count-2. The last strike is never picked as evenIdx here,
-                    // and is never compared for fixIdx, although fixIdx starts at the last strike.
-                    for (int i = 0; i < viewStrikeList.Count - 1; i++)
+                    for (int i = 0; i < viewStrikeList.Count; i++)
                     {
-                        // This matches only when the last price lies in [strike i, strike i+1). If
-                        // the price is outside the list, evenIdx stays 0 and evenPrice stays the
-                        // first strike.
-                        if (viewStrikeList[i] <= depthLastPrice && viewStrikeList[i + 1] > depthLastPrice)
+                        // This matches when the last price lies in [strike i, strike i+1), or at
+                        // or above the last strike. If the price is below the list, evenIdx stays
+                        // 0 and evenPrice stays the first strike.
+                        if (viewStrikeList[i] <= depthLastPrice && (i == viewStrikeList.Count - 1 || viewStrikeList[i + 1] > depthLastPrice))
                         {
                             evenIdx = i;
                             evenPrice = viewStrikeList[i].ToString();

@@ -982,8 +982,8 @@ namespace CoveredTrader
             }
             catch (Exception ex)
             {
-                // A failure here logs again, which calls this method again.
-                Log(ex.Message);
+                // A failure here goes only to the file log, since Log would call this method again.
+                WriteLog(ex.Message);
             }
         }
 

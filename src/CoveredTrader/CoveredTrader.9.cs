@@ -79,6 +79,7 @@ namespace CoveredTrader
         private static List<int> depthViewList = new List<int>();
         private static List<int> viewStrikeList = new List<int>();
         private static DateTime modifyFixTime = DateTime.Now;
+        private static int modifyFixRun = 0;
         private static double preClose = 0.00;
         private static double lastBid = 0.00;
         private static double lastAsk = 0.00;

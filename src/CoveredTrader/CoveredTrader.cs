@@ -50,6 +50,7 @@ namespace CoveredTrader
             new ConcurrentQueue<(int, string, double, JsonDepth)>();
 
         private static Thread runCurrentTime;
+        private static bool is_RunCurrentTime = false;
         private readonly System.Windows.Forms.Timer _updateOptTimer;
         private List<string> _lstLogs = new List<string>();
         private LogWritter _logWritter = new LogWritter("_coveredLog.txt");
@@ -430,7 +431,7 @@ namespace CoveredTrader
                 configFile.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
             }
-            catch (Exception) { }
+            catch (Exception ex) { Log($"updateAppSettings: {ex.Message}"); }
         }
         private async void crawlerRate()
         {
@@ -504,7 +505,8 @@ namespace CoveredTrader
                     //Alignment 代表 X 軸位置
                     sf.Alignment = StringAlignment.Center;
                     //取得需要繪製的物件
-                    Brush itemBrush = new SolidBrush(cb.ForeColor);
+                    Brush foreBrush = new SolidBrush(cb.ForeColor);
+                    Brush itemBrush = foreBrush;
                     //判斷控制項是否為選取狀態
                     if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
                     {
@@ -513,6 +515,8 @@ namespace CoveredTrader
                     }
                     //利用 ComboBox 的 Font, ForeColor 屬性繪圖
                     e.Graphics.DrawString(cb.Items[e.Index].ToString(), cb.Font, itemBrush, e.Bounds, sf);
+                    foreBrush.Dispose();
+                    sf.Dispose();
                 }
             }
         }
@@ -580,9 +584,15 @@ namespace CoveredTrader
 
             if (b_switch)
             {
-                runCurrentTime = new Thread(new ThreadStart(catchCurrentTime));
-                runCurrentTime.IsBackground = true;
-                runCurrentTime.Start();
+                // The clock loop calls this again at the daily exit and keeps running, so no
+                // second loop is started while it runs.
+                if (!is_RunCurrentTime)
+                {
+                    is_RunCurrentTime = true;
+                    runCurrentTime = new Thread(new ThreadStart(catchCurrentTime));
+                    runCurrentTime.IsBackground = true;
+                    runCurrentTime.Start();
+                }
 
                 Log("啟動週週選");
 
@@ -641,6 +651,7 @@ namespace CoveredTrader
 
                 await Task.Delay(1000);
             }
+            is_RunCurrentTime = false;
             runCurrentTime.Abort();
         }
         private void iniFiles_Read()
@@ -648,7 +659,7 @@ namespace CoveredTrader
             try
             {
                 txId.Text = initSetup.IniReadValue("UserSetup", "edid");
-                txPw.Text = initSetup.IniReadValue("UserSetup", "edpw");
+                txPw.Text = Encryption.UserUnprotect(initSetup.IniReadValue("UserSetup", "edpw"));
 
                 string exitTime = initSetup.IniReadValue("CheckSetup", "edexitTime");
                 DateTime foreTime = new DateTime(currentDateTime.Year, currentDateTime.Month, currentDateTime.Day, 12, 0, 0);
@@ -699,7 +710,7 @@ namespace CoveredTrader
                     initSetup.IniWriteValue("UserSetup", "edid", txId.Text.Trim());
 
                 if (!string.IsNullOrWhiteSpace(txPw.Text))
-                    initSetup.IniWriteValue("UserSetup", "edpw", txPw.Text.Trim());
+                    initSetup.IniWriteValue("UserSetup", "edpw", Encryption.UserProtect(txPw.Text.Trim()));
 
                 if (!string.IsNullOrWhiteSpace(cbFuturesAccount.Text))
                     initSetup.IniWriteValue("UserSetup", "edfuturesAccount", cbFuturesAccount.Text.Trim());

@@ -527,8 +527,8 @@ namespace CoveredTrader
                     ShowMessage("viewCoveredExecute: " + ex.Message);
                 }
 
-                // This blocks the current thread for one second between passes.
-                System.Threading.Thread.Sleep(1000);
+                // One second between passes, without holding a thread.
+                await System.Threading.Tasks.Task.Delay(1000);
             }
         }
 
@@ -587,16 +587,13 @@ namespace CoveredTrader
                     int enCall = -1;
                     // Every row's strikeprice cell must parse as an int, or the exception skips
                     // the rest of the refresh.
-                    await System.Threading.Tasks.Task.Run(() =>
+                    foreach (DataGridViewRow row in optionGridView.Rows)
                     {
-                        foreach (DataGridViewRow row in optionGridView.Rows)
-                        {
-                            if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(callLevel))
-                                disCall = row.Index;
-                            if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(tempCallLevel))
-                                enCall = row.Index;
-                        }
-                    });
+                        if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(callLevel))
+                            disCall = row.Index;
+                        if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(tempCallLevel))
+                            enCall = row.Index;
+                    }
                     // The colour change is queued to the UI thread, while callLevel is updated
                     // straight away. The next comparison therefore uses the new level even before
                     // the repaint has run.
@@ -627,16 +624,13 @@ namespace CoveredTrader
                 {
                     int disPut = -1;
                     int enPut = -1;
-                    await System.Threading.Tasks.Task.Run(() =>
+                    foreach (DataGridViewRow row in optionGridView.Rows)
                     {
-                        foreach (DataGridViewRow row in optionGridView.Rows)
-                        {
-                            if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(putLevel))
-                                disPut = row.Index;
-                            if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(tempPutLevel))
-                                enPut = row.Index;
-                        }
-                    });
+                        if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(putLevel))
+                            disPut = row.Index;
+                        if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(tempPutLevel))
+                            enPut = row.Index;
+                    }
                     optionGridView.BeginInvoke(new System.Action(() =>
                     {
                         if (disPut != -1)

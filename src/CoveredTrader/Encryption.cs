@@ -34,6 +34,31 @@ namespace CoveredTrader
             return Str_Decode;
         }
 
+        /// <summary>
+        /// Protects a secret kept in a local file with the current user's data protection key
+        /// (DPAPI), as Base64.
+        /// </summary>
+        public static string UserProtect(string Str_Source)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Str_Source), null, DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// A value that the current user's key did not protect, such as one saved in plain text
+        /// before, comes back unchanged.
+        /// </summary>
+        public static string UserUnprotect(string Str_Protect)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Str_Protect), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return Str_Protect;
+            }
+        }
+
         public static string SetSHA256(string pValue) //這是雜湊的function
         {
             SHA256CryptoServiceProvider HashAlgorithm = new SHA256CryptoServiceProvider();

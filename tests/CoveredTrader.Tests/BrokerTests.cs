@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -202,6 +203,11 @@ namespace CoveredTrader.Tests
             Report("TwfOrd", 32, (0, "8"), (1, "full"), (8, "F002000"), (9, "2345678"), (11, "S"), (12, "TMFE7"), (15, "0"), (16, "1"), (18, "T0002"), (24, "0"), (25, "0"), (30, "0"), (31, "新單 OK"));
             var full = Row("orderReportGridView", "ordno", "T0002");
             Assert.Equal(new[] { "", "", "F002000-T0002-8" }, new[] { full["dealprice"], full["dealqty"], full["cancelcode"] });
+
+            // a code too short to name a commodity is logged, and the reports after it are still shown
+            Report("TwfOrd\x01TwfNew", 32, (0, "9"), (1, "short"), (8, "F002000"), (9, "2345678"), (11, "B"), (12, "TM"), (15, "0"), (16, "1"), (18, "T0003"), (30, "0"), (31, "新單 OK"));
+            Report("TwfOrd\x01TwfNew", 32, (0, "9"), (1, "after"), (8, "F002000"), (9, "2345678"), (11, "B"), (12, "TMFE7"), (15, "0"), (16, "1"), (18, "T0004"), (30, "0"), (31, "新單 OK"));
+            Assert.NotNull(Row("orderReportGridView", "ordno", "T0004"));
         }
 
         [Fact]
@@ -218,6 +224,44 @@ namespace CoveredTrader.Tests
             var hold = Row("holdStatusGridView", "commoditycode", "TMFF7");
             Assert.Equal(new[] { "F002000-2345678", "S", "2", "21000", "-300" }, new[] { hold["orderaccount"], hold["side"], hold["qty"], hold["dealprice"], hold["profit"] });
             Assert.False(f.Ui(() => Get<DataGridView>("holdStatusGridView").Rows.Cast<DataGridViewRow>().Any(r => r.Cells["commoditycode"].Value?.ToString() == "TMFG7")));
+        }
+
+        [Fact]
+        public void CoverRebuildsTheOtherHoldingsWithTheirLatestValues_AndClosesASideWithASuffix()
+        {
+            Linked();
+            string[] Hold(string symbol, string side, string qty, string profit) =>
+                new[] { "F002000", "20270101", "", "00001", "2345678", symbol, side, qty, qty, "21000", "", profit, "", "", "", "qid9", "QINV" };
+            void Answer(params string[][] holds)
+            {
+                string[] rec = holds.SelectMany(h => h).ToArray();
+                Process("OnSorTaskResultEvent", new SorApi.SorTaskResult(new List<SorApi.SorTable> { new SorApi.SorTable("QINV", rec.Select((v, i) => $"f{i}").ToArray(), rec) }));
+            }
+
+            // a side shown with a suffix, and a position that a later answer updates
+            Answer(Hold("TMFJ7", "S(當沖)", "1", "-100"), Hold("TMFK7", "B", "1", "0"));
+            Answer(Hold("TMFK7", "B", "3", "600"));
+            Assert.NotNull(Row("holdStatusGridView", "commoditycode", "TMFK7", r => r["qty"] == "3"));
+
+            f.Ui(() => f.Call("holdStatusGrid_CellClick", f.Form, new DataGridViewCellEventArgs(0, GridRow("holdStatusGridView", "commoditycode", "TMFJ7").Index)));
+            var rebuilt = Row("holdStatusGridView", "commoditycode", "TMFK7");
+            Assert.Equal(new[] { "3", "600" }, new[] { rebuilt["qty"], rebuilt["profit"] });
+            Assert.NotNull(Row("orderReportGridView", "commoditycode", "TMFJ7", r => r["side"] == "B" && r["entrustqty"] == "1"));
+        }
+
+        [Fact]
+        public void StockOrderIsSignedWithTheStockAccount()
+        {
+            Linked();
+            LANMEVIKProcess.setSecurityAccount("9A95", "0054321", "9A95-0054321");
+            string guid = Guid.NewGuid().ToString("N");
+            LANMEVIKProcess.ExecuteTwsOrder(new TwsNew { ClOrdID = guid, Side = "B", Symbol = "2330", PriType = "L", Price = "600", TIF = "R", Qty = "1" }).Wait();
+
+            // the request as sent, in the day's log file: its digital sign field names the signing account
+            string log = Path.Combine(Path.GetDirectoryName(typeof(CoveredTrader).Assembly.Location), "CoveredLogFile", DateTime.Today.ToString("yyyyMMdd") + "_coveredLog.txt");
+            string sent = null;
+            Assert.True(WaitFor(() => (sent = RatesTests.ReadShared(log).Split('\n').FirstOrDefault(l => l.Contains("TwsOrder Record") && l.Contains(guid))) != null));
+            Assert.Contains("\x01" + "9A95-0054321", sent);
         }
 
         [Fact]

@@ -36,6 +36,7 @@ namespace CoveredTrader.Tests
                 $"future,TMF.2601,微型臺指,{Day(-1)},22000",
                 $"future,TMF.2602,微型臺指,{Day(0)},22000",
                 "option,TX1.2706,臺指選擇權W1,2027/06/02,TMF.2706,19000,25000,50,150",
+                "option,TX1.2707,臺指選擇權W1,2027/07/07,TMF.2706,19000,25000,50,150",
             }.Concat(Enumerable.Range(1, 40).Select(i => $"tick,TMF.2706,{22000 + 10 * Math.Min(i, 30)},{i % 5 + 1}")));
         }
 
@@ -180,6 +181,24 @@ namespace CoveredTrader.Tests
             Assert.Equal("150", Strike(22300).Cells["calldealprice"].Value);
             Assert.Equal("149", Strike(22300).Cells["putbuyprice"].Value);
             Assert.Equal("127", Strike(22350).Cells["calldealprice"].Value);
+
+            // 換選擇權月份：舊月份的報價取消訂閱，不再保留。
+            f.Ui(() => f.Get<ComboBox>("cbOptYM").SelectedItem = "2707");
+            Assert.True(f.WaitFor(() => MdcDetail.MdcGetDepth("TX1.22300.2706.C") == null, 10));
+            Assert.True(f.WaitFor(() => MdcDetail.MdcGetDepth("TX1.22300.2707.C") != null, 10));
+        }
+
+        [Fact]
+        public void QuoteCallback_KeepsTheQuotationAsItWasInTheCallback()
+        {
+            // 程式庫在回呼結束後可重用它的報價物件：存下的是回呼當下的內容。
+            var flag = new MdcCSApi.QuotationFlag { Exist = 1, Update = 1 };
+            var quotation = new MdcCSApi.Mdcs_Quotation { Commodity = "TST.2712", Basic = new MdcCSApi.QuotationBasic(), Deal = new MdcCSApi.QuotationDeal { _flag = flag, LastPrice = 100 }, Depth = new MdcCSApi.QuotationDepth(100, 1, 1) { _flag = flag } };
+            typeof(MySession).GetMethod("OnQuotationChange", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new MySession(), new object[] { quotation, MdcCSApi.QuotationState.Changed });
+            quotation.Deal.LastPrice = 101;
+            quotation.Depth.BidPrice1 = 101;
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(new[] { 100.0, 99 }, new[] { MdcDetail.MdcGetDepth("TST.2712").LastPrice, MdcDetail.MdcGetDepth("TST.2712").BidAskList[0].BidPrice });
         }
 
         [Fact]
@@ -196,6 +215,14 @@ namespace CoveredTrader.Tests
             f.Ui(() => f.Get<RadioButton>("rbOpt50").Checked = true);
             Assert.Equal("23250", Cell("optionGridView", 0, "strikeprice"));
             Assert.Equal("21300", Cell("optionGridView", 39, "strikeprice"));
+
+            // 距最高履約價 25000 不到半個視窗：視窗移入清單內，仍排滿 40 列。
+            Assert.Equal(new[] { "25000", "23050" }, f.Ui(() =>
+            {
+                f.Call("setDepthGrid", 24900.0);
+                var rows = f.Get<DataGridView>("optionGridView").Rows;
+                return new[] { rows[0].Cells["strikeprice"].Value.ToString(), rows[39].Cells["strikeprice"].Value.ToString() };
+            }));
         }
 
         [Fact]
@@ -303,6 +330,8 @@ namespace CoveredTrader.Tests
             // 一年 (365 × 86400 秒)、利率 0：F1 = (100 + 10 × 1 / (9 + 1)) / 100 = 1.01。
             double expected = 2 * (10 / 8100.0 * 2 + 10 / 10000.0 * 6.5 + 10 / 12100.0 * 3) - 0.01 * 0.01;
             Assert.Equal(expected, MdcDetail.CalculateVar(0, 31536000, "TST.2706", "100", strikes), 12);
+            // 基準為最高履約價：它的 DeltaK 是與下一檔的間距 10，F1 = 1。
+            Assert.Equal(2 * (10 / 8100.0 * 2 + 10 / 10000.0 * 6 + 10 / 12100.0 * 7.5), MdcDetail.CalculateVar(0, 31536000, "TST.2706", "110", strikes), 12);
             Assert.Equal(0, MdcDetail.CalculateVar(0, 31536000, "TST.2706", "105", strikes));
         }
     }

@@ -300,7 +300,7 @@ namespace CoveredTrader.Tests
             finally { f.Set("srvList", saved); }
         }
 
-        static string ReadShared(string file)
+        internal static string ReadShared(string file)
         {
             using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))

@@ -64,6 +64,8 @@ namespace CoveredTrader.Tests
 
                 Assert.Equal("A123456789", f.Ui(() => Get<TextBox>("txId").Text));
                 Assert.Equal("密碼1234", f.Ui(() => Get<TextBox>("txPw").Text));
+                // the password is not kept in plain text
+                Assert.NotEqual("密碼1234", f.Get<IniFile>("initSetup").IniReadValue("UserSetup", "edpw"));
                 Assert.All(new[] { "chkExecuteTest", "chkAutoLogin", "chkAutoExecute", "chkDueOut" }, chk => Assert.True(f.Ui(() => Get<CheckBox>(chk).Checked), chk));
                 Assert.True(f.Ui(() => Get<RadioButton>("rbOpt100").Checked));
                 Assert.Equal(100, f.Get<int>("setupExeLevel"));

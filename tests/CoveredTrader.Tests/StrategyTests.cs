@@ -391,6 +391,14 @@ namespace CoveredTrader.Tests
             // clicked between two passes (a pass clears the flag while it runs)
             Assert.True(f.WaitFor(() => { if (!Get<bool>("is_RunPrtLos")) return false; f.Call("btnRunStop_Click", f.Form, EventArgs.Empty); return true; }, 5));
             Assert.Equal("重啟", f.Ui(() => Get<Button>("btnRunStop").Text));
+            // paused, the timer loop marks the legs waiting; a deal time cell never set counts as empty
+            f.Ui(() =>
+            {
+                Get<DataGridView>("coveredGridView").Rows[0].Cells["dealtime"].Value = null;
+                foreach (DataGridViewRow row in Get<DataGridView>("coveredGridView").Rows) row.Cells["execute"].Value = string.Empty;
+            });
+            Assert.True(f.WaitFor(() => Row(Call, -1)["execute"] == "等待" && Row(Fut, 1)["execute"] == "等待", 5));
+            f.Ui(() => Get<DataGridView>("coveredGridView").Rows[0].Cells["dealtime"].Value = string.Empty);
 
             Quote(Fut, 22000);
             Assert.False(Monitored(() => Orders().Count > 0, 3));
@@ -416,6 +424,8 @@ namespace CoveredTrader.Tests
             Assert.Equal("解除策略會將已執行之商品平倉", Message(DialogResult.Cancel));
             Assert.Equal(string.Empty, Status(code)[3]);
 
+            // a contract cell never set is passed over
+            f.Ui(() => Get<DataGridView>("coveredGridView").Rows.Cast<DataGridViewRow>().Last().Cells["contract"].Value = null);
             ClickLater("btnRelease_Click");
             Message();
             Assert.True(f.WaitFor(() => Orders().Count == 4 && Get<Button>("btnCoveredExecute").Enabled, 10));
@@ -456,6 +466,9 @@ namespace CoveredTrader.Tests
             Assert.Equal(new[] { $"{Call} -1", $"{Fut} -1 22000", $"{Fut} -1 21900", $"{Put} -1" },
                 Rows().Take(4).Select(r => r["contract"].EndsWith("2709") ? $"{r["contract"]} {r["side"]} {r["entrustdeal"]}" : $"{r["contract"]} {r["side"]}"));
             Assert.Equal(new[] { "4000", "-2500" }, f.Ui(() => new[] { Get<TextBox>("txProfit").Text, Get<TextBox>("txLoss").Text }));
+            // a quantity change does not bring the proposal back over the restored legs
+            f.Ui(() => Get<NumericUpDown>("numExecutePlus").Value = Get<NumericUpDown>("numExecutePlus").Value == 2 ? 1 : 2);
+            Assert.False(f.Get<bool>("is_ViewExecute"));
 
             Contracts();
             f.Ui(() => Get<CheckBox>("chkExecuteTest").Checked = true);
@@ -551,7 +564,7 @@ namespace CoveredTrader.Tests
             {
                 f.Set("is_Exit", false);
                 LANMEVIKProcess.setExit(false);
-                // the exit stopped the file log for good: the shared form gets a new writer
+                // the exit stopped the file log: the shared form gets a new writer
                 var writer = new Foundation.Log.LogWritter("_coveredLog.txt");
                 writer.Start(DateTime.Today.ToString("yyyyMMdd"), $"{f.Get<string>("FileDir")}\\CoveredLogFile");
                 f.Set("_logWritter", writer);
@@ -563,6 +576,11 @@ namespace CoveredTrader.Tests
         public void DailyExitClock_ExitsTheFuturesClient_Disconnects_AndWithAutoProcessLinksAgain()
         {
             Linked();
+            // the exit calls catchStrategyDate while the clock runs: it starts no second clock
+            var clockThread = f.Get<Thread>("runCurrentTime");
+            f.Ui(() => f.Call("catchStrategyDate"));
+            Assert.Same(clockThread, f.Get<Thread>("runCurrentTime"));
+
             var auto = f.Get<bool>("autoProcess");
             var outDate = f.Get<DateTime>("outDateTime");
             try
