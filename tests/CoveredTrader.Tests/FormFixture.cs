@@ -28,6 +28,12 @@ namespace CoveredTrader.Tests
             thread.IsBackground = true;
             thread.Start();
             Assert.True(WaitLog("Start CoveredTrader", 60), "表單未完成載入");
+            // 委託回報與庫存頁如使用者一樣各開一次：頁上的表格有了視窗代碼，回報與庫存的工作執行緒才把每列交給 UI 執行緒
+            Ui(() =>
+            {
+                foreach (string page in new[] { "tpReport", "tpHold", "tpLog" }) Get<TabControl>("tcViewer").SelectedTab = Get<TabPage>(page);
+            });
+            Assert.True(Ui(() => Get<DataGridView>("orderReportGridView").IsHandleCreated && Get<DataGridView>("holdStatusGridView").IsHandleCreated), "委託回報與庫存表格未建立");
         }
 
         public void Ui(Action action) => Form.Invoke(action);
@@ -66,6 +72,16 @@ namespace CoveredTrader.Tests
             }
             return false;
         }
+
+        static readonly FieldInfo SorClient = typeof(LANMEVIKProcess).GetField("SorClient_", BindingFlags.Static | BindingFlags.NonPublic);
+
+        /// <summary>
+        /// 斷線 (disLink) 已做完：畫面已還原，最後一步的券商用戶端斷線也已回報 Disconnect()
+        /// (每日結束已釋放用戶端時沒有這一步)。logged 是開始斷線前的記錄行數；在 UI 執行緒上呼叫 (WaitFor 內)。
+        /// </summary>
+        public bool Disconnected(int logged) =>
+            !Get<bool>("is_Link") && Get<Button>("btnLink").Enabled && Get<RadioButton>("rbMainIp").Enabled
+            && (SorClient.GetValue(null) == null || Logs().Skip(logged).Any(l => l.Contains("Disconnect()")));
 
         static FieldInfo Member(string name) =>
             typeof(CoveredTrader).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);

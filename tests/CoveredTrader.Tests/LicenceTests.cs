@@ -24,8 +24,9 @@ namespace CoveredTrader.Tests
         public void Dispose()
         {
             server?.Stop();
+            int logged = f.Logs().Length;
             if (f.Get<bool>("is_Link")) f.Ui(() => f.Call("disLink"));
-            f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10);
+            f.WaitFor(() => f.Disconnected(logged), 10);
         }
 
         /// <summary>連線後的狀態 (link 與 CASuccess 所設)，不經券商替身。</summary>
@@ -42,11 +43,12 @@ namespace CoveredTrader.Tests
             f.Ui(() => { f.Get<TextBox>("txId").Text = "A123456789"; f.Get<TextBox>("txPw").Text = "1234"; f.Get<Button>("btnLink").PerformClick(); });
             Assert.True(f.WaitFor(() => f.Get<bool>("is_Link") && f.Get<ComboBox>("cbFuturesAccount").Items.Count > 0, 20));
             f.Ui(() => f.Get<ComboBox>("cbFuturesAccount").SelectedIndex = 0);
+            int logged = f.Logs().Length;
 
             f.Ui(() => f.Get<Button>("btnLogin").PerformClick());
 
             Assert.True(f.WaitLog(LicenceServer.LicenceServer.RefusedStatus, 20));
-            Assert.True(f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10));
+            Assert.True(f.WaitFor(() => f.Disconnected(logged), 10));
             var logs = f.Logs().ToList();
             Assert.True(logs.FindIndex(l => l.Contains("登入驗證")) < logs.FindIndex(l => l.Contains(LicenceServer.LicenceServer.RefusedStatus)));
             Assert.False(f.Get<bool>("is_Login"));
@@ -83,11 +85,12 @@ namespace CoveredTrader.Tests
         public void RefusedInitalPlatform_LogsItsStatus_AndDisconnects_WhateverItsDueDate()
         {
             linked();
+            int logged = f.Logs().Length;
 
             f.Form.ReceiveProcess(new JnReceive { ExecuteItem = "InitalPlatform", jnInitalPlatform = new JnInitalPlatform { Pass = false, CertificateStatus = "授權已到期", DueDate = "20991231" } });
 
             Assert.True(f.WaitLog("授權已到期", 10));
-            Assert.True(f.WaitFor(() => !f.Get<bool>("is_Link") && f.Get<Button>("btnLink").Enabled, 10));
+            Assert.True(f.WaitFor(() => f.Disconnected(logged), 10));
             Assert.False(f.Get<bool>("is_Login"));
             Assert.Equal(string.Empty, f.Get<string>("dueDate"));
         }

@@ -41,18 +41,19 @@ namespace CoveredTrader.Tests
         }
 
         /// <summary>
-        /// 斷線 (連線中才做)；仍在試算的迴圈會跳出提示，如使用者一樣按掉。
+        /// 斷線 (連線中才做) 並等它做完；仍在試算的迴圈會跳出提示，如使用者一樣按掉。
         /// </summary>
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("MDC_QUOTE_FILE", null);
             if (!f.Get<bool>("is_Link"))
                 return;
+            int logged = f.Logs().Length;
             f.Ui(() => f.Call("btnDislink_Click", null, null));
             Assert.True(f.WaitFor(() =>
             {
                 Application.OpenForms.Cast<Form>().LastOrDefault(p => p != f.Form && p.Visible)?.Close();
-                return f.Get<Button>("btnLink").Enabled;
+                return f.Disconnected(logged);
             }, 20));
             CloseMessages(2);
         }

@@ -133,6 +133,15 @@ namespace CoveredTrader.Tests
             }
         }
 
+        /// <summary>Not linked: a link still up is ended with the button, and its disconnect waited for to the end.</summary>
+        void Dislinked()
+        {
+            int logged = f.Logs().Length;
+            bool linked = f.Ui(() => Get<Button>("btnDislink").Enabled);
+            if (linked) Click("btnDislink_Click");
+            Assert.True(f.WaitFor(() => Get<Button>("btnLink").Enabled && !MdcDetail.MdcSessLink() && (!linked || f.Disconnected(logged)), 10));
+        }
+
         /// <summary>The contracts of the monitoring tests; the option settles on optionSettles.</summary>
         void Contracts(DateTime? optionSettles = null)
         {
@@ -193,8 +202,7 @@ namespace CoveredTrader.Tests
         public void Execute_SavesTheProposalLaysItOutAndLocksTheSetup_OrRefuses()
         {
             // from a fresh link: no strike ladder yet
-            if (f.Ui(() => Get<Button>("btnDislink").Enabled)) Click("btnDislink_Click");
-            Assert.True(f.WaitFor(() => Get<Button>("btnLink").Enabled && !MdcDetail.MdcSessLink(), 10));
+            Dislinked();
             Linked();
             f.Ui(() => Get<CheckBox>("chkExecuteTest").Checked = true);
             ClickLater("btnCoveredExecute_Click", () => f.Set("isRunTime", true));
@@ -448,8 +456,7 @@ namespace CoveredTrader.Tests
                 .Select(l => new CoveredStrategy { CoveredCode = code, ContractCode = l.Item1, Side = l.Item2, EntrustDeal = l.Item3, Guid = Guid.NewGuid().ToString("N"), DealTime = string.Empty, SetupProfit = 4000, SetupLoss = -2500 }).ToList();
             DataCollation.ReviseCoveredStrategy(true, new ExecuteStatus { nDate = DateTime.Now.ToString("yyyyMMdd"), nTime = "090000", nCoveredCode = code, nReleaseTime = string.Empty, nMemo = string.Empty }, legs, new List<string>());
 
-            if (f.Ui(() => Get<Button>("btnDislink").Enabled)) Click("btnDislink_Click");
-            Assert.True(f.WaitFor(() => Get<Button>("btnLink").Enabled && !MdcDetail.MdcSessLink(), 10));
+            Dislinked();
             f.Ui(() => { Get<CheckBox>("chkAutoExecute").Checked = true; Get<ComboBox>("cbCoveredType").SelectedIndex = 0; f.Call("iniFiles_Write"); });
 
             // the start
@@ -555,14 +562,20 @@ namespace CoveredTrader.Tests
                 Linked();
                 LANMEVIKProcess.exitFutures();
                 Assert.True(Logged("Disconnect()"));
+                int logged = f.Logs().Length;
                 f.Set("initalExitTime", DateTime.Now.AddSeconds(1));
-                Assert.True(f.WaitFor(() => f.Get<bool>("is_Exit") && Get<Button>("btnLink").Enabled && !Get<Button>("btnDislink").Enabled, 10));
+                // until the disconnect that the exit starts has finished (the quote session closed)
+                Assert.True(f.WaitFor(() => f.Get<bool>("is_Exit") && !Get<Button>("btnDislink").Enabled && f.Disconnected(logged) && !MdcDetail.MdcSessLink(), 10));
                 Assert.False(f.Get<bool>("is_Link"));
                 Assert.False(MdcDetail.MdcSessLink());
             }
             finally
             {
-                f.Set("is_Exit", false);
+                // cleared between two passes of the timer loop (UI thread): it starts no more
+                // disconnects, and the one it started last has two passes to end
+                f.Ui(() => f.Set("is_Exit", false));
+                int pass = f.Get<int>("timecount");
+                Assert.True(f.WaitFor(() => f.Get<int>("timecount") >= pass + 2, 10));
                 LANMEVIKProcess.setExit(false);
                 // the exit stopped the file log: the shared form gets a new writer
                 var writer = new Foundation.Log.LogWritter("_coveredLog.txt");
@@ -600,18 +613,21 @@ namespace CoveredTrader.Tests
                 }
                 while (polled.AddMilliseconds(980).Second != polled.AddMilliseconds(1030).Second);
                 var next = polled.AddSeconds(1);
+                int logged = f.Logs().Length;
                 f.Set("outDateTime", new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, next.Second, 999));
 
                 Assert.True(Logged("Disconnect()"));
-                Assert.True(f.WaitFor(() => Get<Button>("btnLink").Enabled, 10));
-                Assert.True(f.Get<DateTime>("outDateTime") > DateTime.Now.AddHours(1));
+                // after the disconnect the clock thread rolls the exit clock over to the next day,
+                // then starts again (啟動週週選) or tells that the order system is not up yet
+                string started = null;
+                Assert.True(f.WaitFor(() => Get<Button>("btnLink").Enabled && f.Get<DateTime>("outDateTime") > DateTime.Now.AddHours(1)
+                    && (started = f.Logs().Skip(logged).FirstOrDefault(p => p.Contains("啟動週週選") || p.Contains("下單系統尚未啟動"))) != null, 10));
                 Assert.False(f.Get<bool>("is_Exit"));
 
                 // linked again once the wait is over, unless the order system is not up yet (a
                 // clock between the exit clock and the given time)
-                string notUp = Lines().FirstOrDefault(p => p.Contains("下單系統尚未啟動"));
-                if (notUp != null)
-                    Assert.True(DateTime.Now.TimeOfDay < TimeSpan.Parse(notUp.Split(' ')[3]));
+                if (started.Contains("下單系統尚未啟動"))
+                    Assert.True(DateTime.Now.TimeOfDay < TimeSpan.Parse(started.Split(' ')[3]));
                 else
                     Assert.True(f.WaitFor(() => Get<Button>("btnDislink").Enabled && Get<ComboBox>("cbFuturesAccount").Enabled, 150), "未重新連線");
             }
