@@ -1,4 +1,4 @@
-// Stand-in for the market-data client (MdcCSApi) that MdcDetail and MySession (TestSim.cs) use:
+// Stand-in for the market-data client (MdcCSApi) that MdcDetail and MySession (PlatformData.cs) use:
 // instead of a quote server it serves a plain quote data file, MdcQuote.csv beside the program or
 // the file named by the environment variable MDC_QUOTE_FILE (the file's head describes its lines).
 // Like a network client it raises every callback from one background thread of its own.
