@@ -9,7 +9,7 @@ using Xunit;
 namespace CoveredTrader.Tests
 {
     /// <summary>
-    /// 授權登入 (job 4)：程式自己的 websocket 登入對上一律拒絕的授權伺服器替身，以及登入所依的接收規則。
+    /// 授權登入：程式自己的 websocket 登入對上一律拒絕的授權伺服器替身，以及登入所依的接收規則。
     /// 替身由測試自己在 AuthorizationIP 的埠上啟動。
     /// </summary>
     [Collection("Form")]

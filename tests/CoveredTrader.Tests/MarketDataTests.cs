@@ -10,7 +10,7 @@ using Xunit;
 namespace CoveredTrader.Tests
 {
     /// <summary>
-    /// 報價 (jobs 6-8)：連線後設定授權通過的旗標並呼叫 MdcDetail.MdcStart，行情替身播放本測試的報價檔：
+    /// 報價：連線後設定授權通過的旗標並呼叫 MdcDetail.MdcStart，行情替身播放本測試的報價檔：
     /// TMF.2706 由 22010 每 300 毫秒漲 10 點到 22300，再以 22300 成交 10 筆後停住，TX1.2706 履約價 19000-25000。
     /// </summary>
     [Collection("Form")]
