@@ -156,10 +156,7 @@ namespace CoveredTrader
     //vix
     public class QuoteData
     {
-        /// <summary>
-        /// Despite its name, this holds a numeric value, not a contract code.
-        /// </summary>
-        public double Contract { get; set; }
+        public double Strike { get; set; }
         public double DeltaK { get; set; }
         public double QuoteK { get; set; }
     }

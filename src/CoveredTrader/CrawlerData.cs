@@ -45,10 +45,9 @@ namespace CoveredTrader
                         // Waits up to 10 seconds for a tbody to appear; a timeout throws into the
                         // catch below.
                         wait.Until(drv => drv.FindElement(By.XPath("//tbody")));
-                        string pageSource = driver.PageSource;
 
                         HtmlDocument htmlDoc = new HtmlDocument();
-                        htmlDoc.LoadHtml(pageSource);
+                        htmlDoc.LoadHtml(driver.PageSource);
 
                         // 使用 XPath 查询来选择 <tbody> 元素内的所有 <td> 元素，并提取它们的文本内容
                         HtmlNodeCollection tdNodes = htmlDoc.DocumentNode.SelectNodes("//tbody/tr/td");

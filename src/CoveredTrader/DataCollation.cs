@@ -19,7 +19,7 @@ namespace CoveredTrader
         private static string FileDir =
             System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         // 連線字串
-        private static string connString = $"Data Source={String.Format(@"{0}\{1}.db", FileDir, "SQLite")};Version=3;";
+        private static string connString = $"Data Source={FileDir}\\SQLite.db;Version=3;";
 
         /// <summary>
         /// Creates both tables if they are absent and loads the legs of the one strategy group
@@ -27,7 +27,7 @@ namespace CoveredTrader
         /// </summary>
         public static List<CoveredStrategy> InitalSQLite()
         {
-            List<CoveredStrategy> returnSQlIst = new List<CoveredStrategy>();
+            List<CoveredStrategy> returnSqlList = new List<CoveredStrategy>();
             using (var conn = new SQLiteConnection(connString))
             {
                 try
@@ -139,7 +139,7 @@ namespace CoveredTrader
                                             SetupProfit = int.Parse(reader["nSetupProfit"].ToString().Trim()),
                                             SetupLoss = int.Parse(reader["nSetupLoss"].ToString().Trim())
                                         };
-                                        returnSQlIst.Add(iItemToAdd);
+                                        returnSqlList.Add(iItemToAdd);
                                     }
                                     reader.Close();
                                 }
@@ -167,7 +167,7 @@ namespace CoveredTrader
                     conn.Close();
                 }
             }
-            return returnSQlIst;
+            return returnSqlList;
         }
 
         // 寫入或修改
@@ -387,7 +387,7 @@ namespace CoveredTrader
         // 查詢歷史紀錄
         public static List<ExecuteStatus> SerchExecuteStatus(int sBeginDate, int sFinalDate)
         {
-            List<ExecuteStatus> returnSQlIst = new List<ExecuteStatus>();
+            List<ExecuteStatus> returnSqlList = new List<ExecuteStatus>();
             using (var conn = new SQLiteConnection(connString))
             {
                 try
@@ -413,7 +413,7 @@ namespace CoveredTrader
                                             nReleaseTime = reader["nReleaseTime"].ToString().Trim(),
                                             nMemo = reader["nMemo"].ToString().Trim()
                                         };
-                                        returnSQlIst.Add(iItemToAdd);
+                                        returnSqlList.Add(iItemToAdd);
                                     }
                                 }
                                 reader.Close();
@@ -435,13 +435,13 @@ namespace CoveredTrader
                     conn.Close();
                 }
             }
-            return returnSQlIst;
+            return returnSqlList;
         }
 
         // 查詢歷史紀錄相對應的策略
         public static List<CoveredStrategy> SerchCoveredStrategy(List<string> coveredCodeList)
         {
-            List<CoveredStrategy> returnSQlIst = new List<CoveredStrategy>();
+            List<CoveredStrategy> returnSqlList = new List<CoveredStrategy>();
             using (var conn = new SQLiteConnection(connString))
             {
                 try
@@ -471,7 +471,7 @@ namespace CoveredTrader
                                             SetupProfit = int.Parse(serchReader["nSetupProfit"].ToString().Trim()),
                                             SetupLoss = int.Parse(serchReader["nSetupLoss"].ToString().Trim())
                                         };
-                                        returnSQlIst.Add(iItemToAdd);
+                                        returnSqlList.Add(iItemToAdd);
                                     }
                                 }
                                 serchReader.Close();
@@ -493,7 +493,7 @@ namespace CoveredTrader
                     conn.Close();
                 }
             }
-            return returnSQlIst;
+            return returnSqlList;
         }
     }
 }

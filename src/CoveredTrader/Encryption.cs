@@ -61,10 +61,10 @@ namespace CoveredTrader
 
         public static string SetSHA256(string pValue) //這是雜湊的function
         {
-            SHA256CryptoServiceProvider HashAlgorithm = new SHA256CryptoServiceProvider();
+            SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
             // Hashes the system ANSI code page bytes rather than UTF-8, so non-ASCII input can
             // hash differently on machines with other locales; the output is 44 Base64 characters.
-            return Convert.ToBase64String(HashAlgorithm.ComputeHash(Encoding.Default.GetBytes(pValue)));
+            return Convert.ToBase64String(sha256.ComputeHash(Encoding.Default.GetBytes(pValue)));
         }
 
         /// <summary>

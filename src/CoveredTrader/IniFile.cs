@@ -37,7 +37,7 @@ namespace CoveredTrader
             // Values longer than the 10240-character buffer come back truncated; a missing key
             // returns the empty default.
             StringBuilder temp = new StringBuilder(10240);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 10240, path);
+            GetPrivateProfileString(Section, Key, "", temp, 10240, path);
             return temp.ToString();
         }
     }

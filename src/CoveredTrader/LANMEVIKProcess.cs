@@ -295,11 +295,11 @@ namespace CoveredTrader
                                         break;
 
                                     case "TwsChg":
-                                        int sComQty = 0;
+                                        int sChgCode = 0;
                                         // Only rows whose field 15 parses to exactly 90 are shown.
                                         // A blank or non-numeric value fails TryParse and the row
                                         // is ignored without an error.
-                                        if (int.TryParse(record[15].Trim(), out sComQty) && sComQty.Equals(90))
+                                        if (int.TryParse(record[15].Trim(), out sChgCode) && sChgCode.Equals(90))
                                         {
                                             var int_entrust = int.Parse(record[11].Trim());
                                             orderReport = new OrderReport
@@ -424,10 +424,10 @@ namespace CoveredTrader
                                         break;
 
                                     case "TwfChg":
-                                        int fComQty = 0;
+                                        int fChgCode = 0;
                                         // Futures change rows keep the 90 marker at field 21, not
                                         // 15 as for stocks.
-                                        if (int.TryParse(record[21].Trim(), out fComQty) && fComQty.Equals(90))
+                                        if (int.TryParse(record[21].Trim(), out fChgCode) && fChgCode.Equals(90))
                                         {
                                             orderReport = new OrderReport
                                             {
@@ -517,8 +517,8 @@ namespace CoveredTrader
                                         break;
 
                                     case "FrfChg":
-                                        int iComQty = 0;
-                                        if (int.TryParse(record[21].Trim(), out iComQty) && iComQty.Equals(90))
+                                        int iChgCode = 0;
+                                        if (int.TryParse(record[21].Trim(), out iChgCode) && iChgCode.Equals(90))
                                         {
                                             orderReport = new OrderReport
                                             {
@@ -647,21 +647,21 @@ namespace CoveredTrader
                             // group and are dropped.
                             if (j == 0)
                             {
-                                List<string> tempSumlist = new List<string>();
+                                List<string> group = new List<string>();
                                 for (int id = 0; id <= rspSplitIndex[0]; id++)
                                 {
-                                    tempSumlist.Add(initReqList[id]);
+                                    group.Add(initReqList[id]);
                                 }
-                                tempReqList.Add(tempSumlist);
+                                tempReqList.Add(group);
                             }
                             else
                             {
-                                List<string> tempReqlist = new List<string>();
+                                List<string> group = new List<string>();
                                 for (int id = rspSplitIndex[j - 1] + 1; id <= rspSplitIndex[j]; id++)
                                 {
-                                    tempReqlist.Add(initReqList[id]);
+                                    group.Add(initReqList[id]);
                                 }
-                                tempReqList.Add(tempReqlist);
+                                tempReqList.Add(group);
                             }
                         }
 
@@ -1196,9 +1196,8 @@ namespace CoveredTrader
 
                     // Stock orders are signed with the stock account's certificate.
                     SorApi.Acc sgnAcc = null;
-                    var faNo = saccNo;
                     // TryGetValue leaves sgnAcc null when saccNo is not among the signed accounts.
-                    Accs_.TryGetValue(faNo, out sgnAcc);
+                    Accs_.TryGetValue(saccNo, out sgnAcc);
 
                     // Make request string
                     string[] tmpStrList = new String[oTable.Fields.Count];
@@ -1247,8 +1246,7 @@ namespace CoveredTrader
                     var sID = oTable.Properties.Get("ID");
 
                     SorApi.Acc sgnAcc = null;
-                    var faNo = faccNo;
-                    Accs_.TryGetValue(faNo, out sgnAcc);
+                    Accs_.TryGetValue(faccNo, out sgnAcc);
 
                     // The layout for this order comes from the "REQ:TwfNew" table, and fields are
                     // placed by name the same way as for stock orders.
@@ -1292,8 +1290,7 @@ namespace CoveredTrader
                     var sID = oTable.Properties.Get("ID");
 
                     SorApi.Acc sgnAcc = null;
-                    var faNo = faccNo;
-                    Accs_.TryGetValue(faNo, out sgnAcc);
+                    Accs_.TryGetValue(faccNo, out sgnAcc);
 
                     // Make request string
                     string[] tmpStrList = new String[oTable.Fields.Count];
@@ -1403,8 +1400,7 @@ namespace CoveredTrader
                 var sID = oTable.Properties.Get("ID");
 
                 SorApi.Acc sgnAcc = null;
-                var faNo = faccNo;
-                Accs_.TryGetValue(faNo, out sgnAcc);
+                Accs_.TryGetValue(faccNo, out sgnAcc);
 
                 string[] tmpStrList = new String[oTable.Fields.Count];
 

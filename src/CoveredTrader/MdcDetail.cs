@@ -371,10 +371,10 @@ namespace CoveredTrader
                     int pos = basePos;
 
                     // 預設為當前 strike 報價
-                    double baseF = baseCb;
-                    double baseK = baseCa;
-                    double baseP = basePb;
-                    double baseV = basePa;
+                    double upCb = baseCb;
+                    double upCa = baseCa;
+                    double upPb = basePb;
+                    double upPa = basePa;
 
                     // 非最大履約價 
                     if (basePos != viewStrikeList.Count - 1)
@@ -389,14 +389,14 @@ namespace CoveredTrader
 
                         if (UpcallDepth != null && UpputDepth != null)
                         {
-                            baseF = UpcallDepth.BidAskList[0].BidPrice;
-                            baseK = UpcallDepth.BidAskList[0].AskPrice;
-                            baseP = UpputDepth.BidAskList[0].BidPrice;
-                            baseV = UpputDepth.BidAskList[0].AskPrice;
+                            upCb = UpcallDepth.BidAskList[0].BidPrice;
+                            upCa = UpcallDepth.BidAskList[0].AskPrice;
+                            upPb = UpputDepth.BidAskList[0].BidPrice;
+                            upPa = UpputDepth.BidAskList[0].AskPrice;
                         }
                     }
 
-                    double F2 = Math.Abs((baseF + baseK) - (baseP + baseV)) / 2;
+                    double F2 = Math.Abs((upCb + upCa) - (upPb + upPa)) / 2;
                     double K1 = Math.Abs((baseCb + baseCa) - (basePb + basePa)) / 2;
                     // F1 interpolates between the two strikes by the call-minus-put gaps and
                     // divides by the lower strike. Example: strikes 14000 and 14100, K1 = 30, F2 =
@@ -435,7 +435,7 @@ namespace CoveredTrader
                                 // one-sided gap; inner strikes use half the span between their
                                 // neighbours.
                                 if (i == 0)
-                                    DeltaK = (1.0 * (viewStrikeList[i + 1] - viewStrikeList[i]));
+                                    DeltaK = viewStrikeList[i + 1] - viewStrikeList[i];
                                 else
                                     DeltaK = 1.0 * (viewStrikeList[i + 1] - viewStrikeList[i - 1]) / 2;
 
@@ -443,7 +443,7 @@ namespace CoveredTrader
 
                                 QuoteData new_q = new QuoteData()
                                 {
-                                    Contract = (1.0 * viewStrikeList[i]),
+                                    Strike = viewStrikeList[i],
                                     DeltaK = DeltaK,
                                     QuoteK = QuoteK
                                 };
@@ -460,7 +460,7 @@ namespace CoveredTrader
                     // strikes.
                     QuoteData base_q = new QuoteData()
                     {
-                        Contract = 1.0 * viewStrikeList[basePos],
+                        Strike = viewStrikeList[basePos],
                         DeltaK = basePos == 0 ? 1.0 * (viewStrikeList[1] - viewStrikeList[0]) :
                             basePos == viewStrikeList.Count - 1 ? 1.0 * (viewStrikeList[basePos] - viewStrikeList[basePos - 1]) :
                             1.0 * (viewStrikeList[basePos + 1] - viewStrikeList[basePos - 1]) / 2,
@@ -499,7 +499,7 @@ namespace CoveredTrader
                                 // The highest strike has no upper neighbour, so DeltaK is its
                                 // one-sided gap to the strike below.
                                 if (i == (viewStrikeList.Count - 1))
-                                    DeltaK = (1.0 * (viewStrikeList[i] - viewStrikeList[i - 1]));
+                                    DeltaK = viewStrikeList[i] - viewStrikeList[i - 1];
                                 else
                                     DeltaK = 1.0 * (viewStrikeList[i + 1] - viewStrikeList[i - 1]) / 2;
 
@@ -507,7 +507,7 @@ namespace CoveredTrader
 
                                 QuoteData new_q = new QuoteData()
                                 {
-                                    Contract = (1.0 * viewStrikeList[i]),
+                                    Strike = viewStrikeList[i],
                                     DeltaK = DeltaK,
                                     QuoteK = QuoteK
                                 };
@@ -524,17 +524,17 @@ namespace CoveredTrader
                         // 86400 seconds gives 1/365 ≈ 0.00274. With ts = 0 this is zero and Var
                         // divides by it.
                         double T_YR = ts * 1.0 / 3600 / 365 / 24;
-                        double var = 0;
+                        double sum = 0;
 
                         for (int i = 0; i < ls.Count; i++)
                         {
                             // Each strike adds DeltaK / K^2 * e^(rT) * mid quote. A zero strike
                             // would make this term infinite.
-                            var += ls[i].DeltaK / Math.Pow(ls[i].Contract, 2) * Math.Exp(rate * T_YR) * ls[i].QuoteK;
+                            sum += ls[i].DeltaK / Math.Pow(ls[i].Strike, 2) * Math.Exp(rate * T_YR) * ls[i].QuoteK;
                         }
 
                         //Tai var
-                        Var = 2 / T_YR * var - 1 / T_YR * (F1 - 1) * (F1 - 1);
+                        Var = 2 / T_YR * sum - 1 / T_YR * (F1 - 1) * (F1 - 1);
                     }
                 }
                 

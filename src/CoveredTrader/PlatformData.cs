@@ -374,26 +374,24 @@ namespace CoveredTrader
 
         protected override void OnQuotationChange(Mdcs_Quotation Quotation, QuotationState State)
         {
-            bool ExitsDeal;
-            bool ExitsDepth;
+            bool hasDeal;
+            bool hasDepth;
             // On a full change the Exist flags decide whether deal and depth data are present; on
             // any other state only the Update flags count, so unchanged sections do not trigger
             // work.
             if ((State & QuotationState.Changed) == QuotationState.Changed)
             {
-                var Basic = Quotation.Basic;
-                ExitsDeal = Quotation.Deal._flag.Exist == 0 ? false : true;
-                ExitsDepth = Quotation.Depth._flag.Exist == 0 ? false : true;
+                hasDeal = Quotation.Deal._flag.Exist != 0;
+                hasDepth = Quotation.Depth._flag.Exist != 0;
             }
             else
             {
-                var Basic = Quotation.Basic;
-                ExitsDeal = Quotation.Deal._flag.Update == 0 ? false : true;
-                ExitsDepth = Quotation.Depth._flag.Update == 0 ? false : true;
+                hasDeal = Quotation.Deal._flag.Update != 0;
+                hasDepth = Quotation.Depth._flag.Update != 0;
             }
 
             // Nothing is sent when neither deal nor depth data is present or updated.
-            if (ExitsDeal || ExitsDepth)//1檔報價變動+＋回報成交
+            if (hasDeal || hasDepth)//1檔報價變動+＋回報成交
             {
                 // The snapshot is built inside the callback, while the library's quotation object
                 // holds this update, and stored in arrival order; the work on it runs later on a

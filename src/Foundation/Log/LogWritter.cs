@@ -222,7 +222,7 @@ namespace Foundation.Log
         private Thread _trdWrite;
         private Queue<string> _logQueue = new Queue<string>();
         private string _logDirectory = Path.Combine(Application.StartupPath, "Log");
-        private string _logFileTail = "_coveredLog.log";
+        private string _logFileTail = LogFileTail;
         private string _logDate;
         private bool _shouldStop = false;
         public string LogDate {get { return _logDate;} }
