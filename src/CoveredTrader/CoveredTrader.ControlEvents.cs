@@ -31,15 +31,15 @@ namespace CoveredTrader
 
         private void dtExitTime_ValueChanged(object sender, EventArgs e)
         {
-            DateTime v = currentDateTime.Date + dtExitTime.Value.TimeOfDay;
+            DateTime pickedTime = currentDateTime.Date + dtExitTime.Value.TimeOfDay;
             // Reference point for the rollover is today's date at initalHour, with minutes and
             // seconds zeroed.
-            DateTime i = new DateTime(currentDateTime.Year, currentDateTime.Month, currentDateTime.Day, initalHour, 0, 0);
+            DateTime rolloverTime = new DateTime(currentDateTime.Year, currentDateTime.Month, currentDateTime.Day, initalHour, 0, 0);
 
             // An exit time picked earlier than today's initial hour is taken as the next day.
             // Example: with initalHour 8, picking 05:00 yields 05:00 tomorrow, while 13:45 stays
             // today.
-            initalExitTime = (DateTime.Compare(v, i) < 0) ? v.AddDays(1) : v;
+            initalExitTime = (DateTime.Compare(pickedTime, rolloverTime) < 0) ? pickedTime.AddDays(1) : pickedTime;
         }
         private void btnLink_Click(object sender, EventArgs e)
         {
@@ -260,12 +260,12 @@ namespace CoveredTrader
             // leaves both untouched.
             if (MessageBox.Show("解除策略會將已執行之商品平倉", "解除策略", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
-                string c = string.Empty;
+                string coveredCode = string.Empty;
                 for (int i = 0; i < coveredStrategyList.Count; i++)
                 {
-                    c = coveredStrategyList[i].CoveredCode.Trim();
+                    coveredCode = coveredStrategyList[i].CoveredCode.Trim();
                 }
-                ExecuteStatus executeStatus = new ExecuteStatus() { nDate = string.Empty, nTime = string.Empty, nCoveredCode = c, nReleaseTime = string.Empty, nMemo = "解除" };
+                ExecuteStatus executeStatus = new ExecuteStatus() { nDate = string.Empty, nTime = string.Empty, nCoveredCode = coveredCode, nReleaseTime = string.Empty, nMemo = "解除" };
                 // The stop record is saved before positions are closed.
                 await Task.Run(() => DataCollation.StopCoveredStrategy(executeStatus));
                 await AllCoverExecute();
@@ -574,20 +574,20 @@ namespace CoveredTrader
         }
         private void lbInitP_Click(object sender, EventArgs e)
         {
-            double C = 0;
-            double P = 0;
+            double callStrike = 0;
+            double putStrike = 0;
             for (int i = 0; i < coveredGridView.Rows.Count; i++)
             {
                 if (!string.IsNullOrEmpty(coveredGridView.Rows[i].Cells["contract"].Value.ToString()))
                 {
-                    string[] conp = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
-                    if (conp.Length == 4)
+                    string[] codeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                    if (codeParts.Length == 4)
                     {
                         // The strike is the second dot-separated field of a four-part option code,
                         // and the last field marks call or put. If several rows qualify, the last
                         // one wins.
-                        if (conp[3].Equals("C")) C = double.Parse(conp[1]);
-                        if (conp[3].Equals("P")) P = double.Parse(conp[1]);
+                        if (codeParts[3].Equals("C")) callStrike = double.Parse(codeParts[1]);
+                        if (codeParts[3].Equals("P")) putStrike = double.Parse(codeParts[1]);
                     }
                 }
             }
@@ -598,10 +598,10 @@ namespace CoveredTrader
             {
                 if (!string.IsNullOrEmpty(coveredGridView.Rows[i].Cells["contract"].Value.ToString()))
                 {
-                    string[] conp = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                    string[] codeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
                     double entrustDeal = double.Parse(coveredGridView.Rows[i].Cells["entrustDeal"].Value.ToString());
                     int side = int.Parse(coveredGridView.Rows[i].Cells["side"].Value.ToString());
-                    if (conp.Length == 4)
+                    if (codeParts.Length == 4)
                     {
                         // Option legs give a symmetric band of 50 per unit of entrustDeal.
                         // Example: legs of 12 and 8 give profitAdj 1000 and lossAdj -1000.
@@ -613,8 +613,8 @@ namespace CoveredTrader
                         // A long futures leg gains (call strike - entry) * 10 and a short one
                         // gains (entry - put strike) * 10. Example: strike 17000, long at 16900
                         // adds 1000. A missing call or put strike (0) adds nothing.
-                        if (side > 0 && C != 0) profitAdj += (C - entrustDeal) * 10;
-                        if (side < 0 && P != 0) profitAdj += (entrustDeal - P) * 10;
+                        if (side > 0 && callStrike != 0) profitAdj += (callStrike - entrustDeal) * 10;
+                        if (side < 0 && putStrike != 0) profitAdj += (entrustDeal - putStrike) * 10;
                     }
                 }
             }
@@ -628,7 +628,7 @@ namespace CoveredTrader
                 for (int i = 0; i < coveredStrategyList.Count; i++)
                 {
                     // Every leg takes the rounded value as written to the box.
-                    coveredStrategyList[i].SetupProfit = int.Parse(txProfit.Text.ToString());
+                    coveredStrategyList[i].SetupProfit = int.Parse(txProfit.Text);
                 }
                 // The modify call is started without being awaited, so the click returns before it
                 // is saved.
@@ -641,17 +641,17 @@ namespace CoveredTrader
         }
         private void lbInitL_Click(object sender, EventArgs e)
         {
-            double C = 0;
-            double P = 0;
+            double callStrike = 0;
+            double putStrike = 0;
             for (int i = 0; i < coveredGridView.Rows.Count; i++)
             {
                 if (!string.IsNullOrEmpty(coveredGridView.Rows[i].Cells["contract"].Value.ToString()))
                 {
-                    string[] conp = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
-                    if (conp.Length == 4)
+                    string[] codeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                    if (codeParts.Length == 4)
                     {
-                        if (conp[3].Equals("C")) C = double.Parse(conp[1]);
-                        if (conp[3].Equals("P")) P = double.Parse(conp[1]);
+                        if (codeParts[3].Equals("C")) callStrike = double.Parse(codeParts[1]);
+                        if (codeParts[3].Equals("P")) putStrike = double.Parse(codeParts[1]);
                     }
                 }
             }
@@ -662,10 +662,10 @@ namespace CoveredTrader
             {
                 if (!string.IsNullOrEmpty(coveredGridView.Rows[i].Cells["contract"].Value.ToString()))
                 {
-                    string[] conp = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                    string[] codeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
                     double entrustDeal = double.Parse(coveredGridView.Rows[i].Cells["entrustDeal"].Value.ToString());
                     int side = int.Parse(coveredGridView.Rows[i].Cells["side"].Value.ToString());
-                    if (conp.Length == 4)
+                    if (codeParts.Length == 4)
                     {
                         // Only lossAdj is used below. It is computed with the same formula as in
                         // lbInitP_Click so both labels stay consistent.
@@ -674,8 +674,8 @@ namespace CoveredTrader
                     }
                     else
                     {
-                        if (side > 0 && C != 0) profitAdj += (C - entrustDeal) * 10;
-                        if (side < 0 && P != 0) profitAdj += (entrustDeal - P) * 10;
+                        if (side > 0 && callStrike != 0) profitAdj += (callStrike - entrustDeal) * 10;
+                        if (side < 0 && putStrike != 0) profitAdj += (entrustDeal - putStrike) * 10;
                     }
                 }
             }
@@ -687,7 +687,7 @@ namespace CoveredTrader
 
                 for (int i = 0; i < coveredStrategyList.Count; i++)
                 {
-                    coveredStrategyList[i].SetupLoss = int.Parse(txLoss.Text.ToString());
+                    coveredStrategyList[i].SetupLoss = int.Parse(txLoss.Text);
                 }
                 
                 Task.Run(() => DataCollation.RunModifyStrategy(coveredStrategyList));
@@ -734,11 +734,11 @@ namespace CoveredTrader
             switch (rwcount % 2)
             {
                 case 0:
-                    lbl.RotateAngle = 270;
-                    lbl.Location = new Point(301, 20);
+                    lbResizeWidth.RotateAngle = 270;
+                    lbResizeWidth.Location = new Point(301, 20);
                     // The label colour follows the type colours used for plExecute, with light
                     // gray when no type is selected.
-                    lbl.BackColor = cbCoveredType.SelectedIndex == 0 ? Color.MistyRose :
+                    lbResizeWidth.BackColor = cbCoveredType.SelectedIndex == 0 ? Color.MistyRose :
                                     cbCoveredType.SelectedIndex == 1 ? Color.Honeydew :
                                     cbCoveredType.SelectedIndex == 2 ? Color.LightCyan : Color.LightGray;
                     tcViewer.Width = (int)(tcViewerWidth + scaleX);
@@ -748,9 +748,9 @@ namespace CoveredTrader
                     }
                     break;
                 case 1:
-                    lbl.RotateAngle = 90;
-                    lbl.Location = new Point(295, 21);
-                    lbl.BackColor = cbCoveredType.SelectedIndex == 0 ? Color.MistyRose :
+                    lbResizeWidth.RotateAngle = 90;
+                    lbResizeWidth.Location = new Point(295, 21);
+                    lbResizeWidth.BackColor = cbCoveredType.SelectedIndex == 0 ? Color.MistyRose :
                                     cbCoveredType.SelectedIndex == 1 ? Color.Honeydew :
                                     cbCoveredType.SelectedIndex == 2 ? Color.LightCyan : Color.LightGray;
                     tcViewer.Width = 0;
@@ -761,7 +761,7 @@ namespace CoveredTrader
                     break;
             }
             // A repaint is forced because a rotation change alone does not redraw the label.
-            lbl.Invalidate();
+            lbResizeWidth.Invalidate();
         }
         #endregion Control Event
 

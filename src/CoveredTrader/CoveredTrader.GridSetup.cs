@@ -269,13 +269,13 @@ namespace CoveredTrader
             optionGridView.Rows.Clear();
             // halfRow is half of setupGridRow, truncated. For example, 11 rows gives 5 and 10 rows
             // gives 5. If setupGridRow is zero or negative, no rows are added below.
-            halfRow = (int)(((double)setupGridRow / 2));
+            halfRow = setupGridRow / 2;
             // All setupGridRow rows are created up front with every cell empty and read-only, so
             // later updates write into existing rows instead of adding them.
             for (int r = 0; r < setupGridRow; r++)
             {
                 optionGridView.Rows.Add();
-                for (int i = 0; i < (optionGridName.Count()); i++)
+                for (int i = 0; i < optionGridName.Length; i++)
                 {
                     optionGridView.Rows[r].Cells[i].ReadOnly = true;
                     optionGridView.Rows[r].Cells[i].Value = string.Empty;
@@ -483,9 +483,7 @@ namespace CoveredTrader
         /// </summary>
         private void orderReportGridView_RowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
         {
-            var grid = orderReportGridView.Rows[e.RowIndex];
-
-            var no2 = (e.RowIndex + 1).ToString();
+            var rowNumber = (e.RowIndex + 1).ToString();
             // The rectangle spans only the row-header width, so the number stays out of the data
             // cells.
             var rectangle = new Rectangle(e.RowBounds.Left, e.RowBounds.Top, orderReportGridView.RowHeadersWidth, e.RowBounds.Height);
@@ -493,7 +491,7 @@ namespace CoveredTrader
             // held between paints.
             using (var stringFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             using (var font = new Font(this.Font.FontFamily, 10f, FontStyle.Regular))
-                e.Graphics.DrawString(no2, font, SystemBrushes.ControlText, rectangle, stringFormat);
+                e.Graphics.DrawString(rowNumber, font, SystemBrushes.ControlText, rectangle, stringFormat);
         }
 
         /// <summary>
@@ -511,13 +509,11 @@ namespace CoveredTrader
         /// </summary>
         private void holdStatusGridView_RowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
         {
-            var grid = holdStatusGridView.Rows[e.RowIndex];
-
-            var no2 = (e.RowIndex + 1).ToString();
+            var rowNumber = (e.RowIndex + 1).ToString();
             var rectangle = new Rectangle(e.RowBounds.Left, e.RowBounds.Top, holdStatusGridView.RowHeadersWidth, e.RowBounds.Height);
             using (var stringFormat = new StringFormat{Alignment = StringAlignment.Center,LineAlignment = StringAlignment.Center})
             using (var font = new Font(this.Font.FontFamily, 10f, FontStyle.Regular))
-                e.Graphics.DrawString(no2, font, SystemBrushes.ControlText, rectangle, stringFormat);
+                e.Graphics.DrawString(rowNumber, font, SystemBrushes.ControlText, rectangle, stringFormat);
         }
 
         /// <summary>
@@ -538,10 +534,9 @@ namespace CoveredTrader
             // from another thread raises a cross-thread exception.
             if (this.InvokeRequired)
             {
-                DoSetDepthGrid DEL = new DoSetDepthGrid(setDepthGrid);
                 // Invoke is synchronous. If the UI thread is itself waiting on the calling thread,
                 // this call never returns.
-                this.Invoke(DEL, new object[] { cp });
+                this.Invoke(new DoSetDepthGrid(setDepthGrid), new object[] { cp });
             }
             else
                 setDepthGrid(cp);

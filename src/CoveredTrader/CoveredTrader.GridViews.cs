@@ -115,8 +115,7 @@ namespace CoveredTrader
             if (viewStrikeList.Count != 0)
             {
                 int atmx = 0;
-                int vrp = viewStrikeList[0];
-                string vatm = vrp.ToString(); ;
+                string vatm = viewStrikeList[0].ToString();
                 // This row is chosen against lastPrice, not cp. It is the highest strike at or
                 // below lastPrice; when none fits, row 0 (the lowest strike) and atmx 0 are used.
                 for (int l = 0; l < viewStrikeList.Count; l++)
@@ -124,8 +123,7 @@ namespace CoveredTrader
                     if (viewStrikeList[l] <= lastPrice && (l == viewStrikeList.Count - 1 || viewStrikeList[l + 1] > lastPrice))
                     {
                         atmx = l;
-                        vrp = viewStrikeList[l];
-                        vatm = vrp.ToString();
+                        vatm = viewStrikeList[l].ToString();
                         break;
                     }
                 }
@@ -202,8 +200,8 @@ namespace CoveredTrader
                     {
                         if (e.ColumnIndex == 4)// call
                         {
-                            int chk_call = -1;
-                            string[] chk_call_split = null;
+                            int callRowIndex = -1;
+                            string[] callCodeParts = null;
                             // Only the first call leg in coveredGridView is changed; a call row
                             // without a code makes Value.ToString() throw.
                             for (int i = 0; i < coveredGridView.Rows.Count; i++)
@@ -211,12 +209,12 @@ namespace CoveredTrader
                                 string code = coveredGridView.Rows[i].Cells["contract"].Value.ToString();
                                 if (code.Split('.').Length == 4 && code.Split('.')[3].Equals("C"))
                                 {
-                                    chk_call = i;
-                                    chk_call_split = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                                    callRowIndex = i;
+                                    callCodeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
                                     break;
                                 }
                             }
-                            if (chk_call != -1 && chk_call_split != null)
+                            if (callRowIndex != -1 && callCodeParts != null)
                             {
                                 int max_fut = 0;
                                 foreach (DataGridViewRow dgv in coveredGridView.Rows)
@@ -248,8 +246,8 @@ namespace CoveredTrader
                                     // Only the grid cell and the modify fields change here; no
                                     // order is sent.
                                     isCallModify = true;
-                                    modifyCall = string.Format("{0}.{1}.{2}.{3}", chk_call_split[0], callstrike, chk_call_split[2], chk_call_split[3]);
-                                    coveredGridView.Rows[chk_call].Cells["contract"].Value = modifyCall;
+                                    modifyCall = string.Format("{0}.{1}.{2}.{3}", callCodeParts[0], callstrike, callCodeParts[2], callCodeParts[3]);
+                                    coveredGridView.Rows[callRowIndex].Cells["contract"].Value = modifyCall;
                                 }
 
                             }
@@ -257,20 +255,20 @@ namespace CoveredTrader
                         if (e.ColumnIndex == 6)// put
                         {
 
-                            int chk_put = -1;
-                            string[] chk_put_split = null;
+                            int putRowIndex = -1;
+                            string[] putCodeParts = null;
                             for (int i = 0; i < coveredGridView.Rows.Count; i++)
                             {
                                 string code = coveredGridView.Rows[i].Cells["contract"].Value.ToString();
                                 if (code.Split('.').Length == 4 && code.Split('.')[3].Equals("P"))
                                 {
-                                    chk_put = i;
-                                    chk_put_split = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
+                                    putRowIndex = i;
+                                    putCodeParts = coveredGridView.Rows[i].Cells["contract"].Value.ToString().Split('.');
                                     break;
                                 }
                             }
 
-                            if (chk_put != -1 && chk_put_split != null)
+                            if (putRowIndex != -1 && putCodeParts != null)
                             {
                                 // Starts from a large value so the first futures row always sets
                                 // the cap; the cap is the lowest of their rounded prices.
@@ -299,8 +297,8 @@ namespace CoveredTrader
                                 else
                                 {
                                     isPutModify = true;
-                                    modifyPut = string.Format("{0}.{1}.{2}.{3}", chk_put_split[0], putstrike, chk_put_split[2], chk_put_split[3]);
-                                    coveredGridView.Rows[chk_put].Cells["contract"].Value = modifyPut;
+                                    modifyPut = string.Format("{0}.{1}.{2}.{3}", putCodeParts[0], putstrike, putCodeParts[2], putCodeParts[3]);
+                                    coveredGridView.Rows[putRowIndex].Cells["contract"].Value = modifyPut;
                                 }
                             }
                         }
@@ -722,17 +720,12 @@ namespace CoveredTrader
             {
                 if (e.ColumnIndex == 0)
                 {
-                    string OrderAccount = holdStatusGridView.Rows[e.RowIndex].Cells["orderaccount"]?.Value?.ToString().Trim() ?? string.Empty;
-                    string CommodityCode = holdStatusGridView.Rows[e.RowIndex].Cells["commoditycode"]?.Value?.ToString().Trim() ?? string.Empty;
-                    string Side = holdStatusGridView.Rows[e.RowIndex].Cells["side"]?.Value?.ToString().Trim() ?? string.Empty;
-                    string Qty = holdStatusGridView.Rows[e.RowIndex].Cells["qty"]?.Value?.ToString().Trim() ?? string.Empty;
-
                     CoverHold coverHold = new CoverHold
                     {
-                        OrderAccount = OrderAccount,
-                        CommodityCode = CommodityCode,
-                        Side = Side,
-                        Qty = Qty,
+                        OrderAccount = holdStatusGridView.Rows[e.RowIndex].Cells["orderaccount"]?.Value?.ToString().Trim() ?? string.Empty,
+                        CommodityCode = holdStatusGridView.Rows[e.RowIndex].Cells["commoditycode"]?.Value?.ToString().Trim() ?? string.Empty,
+                        Side = holdStatusGridView.Rows[e.RowIndex].Cells["side"]?.Value?.ToString().Trim() ?? string.Empty,
+                        Qty = holdStatusGridView.Rows[e.RowIndex].Cells["qty"]?.Value?.ToString().Trim() ?? string.Empty,
                     };
 
                     int holdIndex = -1;

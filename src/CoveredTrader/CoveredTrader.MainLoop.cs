@@ -31,7 +31,7 @@ namespace CoveredTrader
         {
             int nTime;
             int nCurrTime;
-            bool isExit = true;
+            bool isSrvReady = true;
 
             //前次時間
             DateTime nOldTime = currentDateTime;
@@ -94,8 +94,7 @@ namespace CoveredTrader
                             // for the display.
                             if (contractList.Exists(p => p.ContractCode.Equals(futKey)))
                             {
-                                int index = 0;
-                                for (index = 0; index < contractList.Count; index++)
+                                for (int index = 0; index < contractList.Count; index++)
                                 {
                                     if (contractList[index].ContractCode.Equals(futKey))
                                     {
@@ -150,8 +149,8 @@ namespace CoveredTrader
 
                             if (index != -1)
                             {
-                                string strFutureCommCode = string.Format("{0} {1}", contractList[index].CommodityCode, contractList[index].CommodityName);
-                                cbOption.SelectedIndex = cbOption.FindStringExact(strFutureCommCode);
+                                string strOptionCommCode = string.Format("{0} {1}", contractList[index].CommodityCode, contractList[index].CommodityName);
+                                cbOption.SelectedIndex = cbOption.FindStringExact(strOptionCommCode);
 
                                 if (cbOptYM.Items.Count > 0) { cbOptYM.Items.Clear(); }
                                 cbOptYM.Text = string.Empty;
@@ -234,16 +233,16 @@ namespace CoveredTrader
                     nTime = int.Parse(nCurrTime.ToString().PadLeft(6, '0').Substring(4));
 
                     //啟動旗標
-                    if (isExit && (nTime % 15) == 0)
+                    if (isSrvReady && (nTime % 15) == 0)
                     {
-                        isExit = false;
+                        isSrvReady = false;
                         await calculateSrv();
                     }
 
                     //重置恢復15s計算
-                    if (!isExit && (nTime % 15) != 0)
+                    if (!isSrvReady && (nTime % 15) != 0)
                     {
-                        isExit = true;
+                        isSrvReady = true;
                     }
                 }
 
@@ -337,28 +336,28 @@ namespace CoveredTrader
 
                             if (!string.IsNullOrEmpty(strfut) && !string.IsNullOrEmpty(stropt))
                             {
-                                DateTime datetime = new DateTime();
-                                DateTime dateopt = new DateTime();
+                                DateTime futDate = new DateTime();
+                                DateTime optDate = new DateTime();
 
                                 for (int index = 0; index < contractList.Count; index++)
                                 {
                                     if (contractList[index].ContractCode.Equals(strfut))
                                     {
-                                        datetime = contractList[index].SettlementDate;
+                                        futDate = contractList[index].SettlementDate;
                                     }
                                     if (contractList[index].ContractCode.Equals(stropt))
                                     {
-                                        dateopt = contractList[index].SettlementDate;
+                                        optDate = contractList[index].SettlementDate;
                                     }
                                 }
 
-                                if (futDueDataTime != datetime)
+                                if (futDueDataTime != futDate)
                                 {
-                                    futDueDataTime = datetime;
+                                    futDueDataTime = futDate;
                                 }
-                                if (optDueDataTime != dateopt)
+                                if (optDueDataTime != optDate)
                                 {
-                                    optDueDataTime = dateopt;
+                                    optDueDataTime = optDate;
                                 }
                             }
                             else

@@ -29,13 +29,13 @@ namespace CoveredTrader
                     // decimals. For example, preClose 100 and last 101.5 give 0.015, which shows
                     // as 1.50 %. With doubles, a zero preClose yields Infinity or NaN instead of
                     // throwing.
-                    double percentDiv = Math.Round((double)numDiv / preClose, 4) * 100;
+                    double percentDiv = Math.Round(numDiv / preClose, 4) * 100;
 
                     PriceDiv priceDiv = new PriceDiv
                     {
                         Price = lastPrice == 0 ? "--" : lastPrice.ToString(),
-                        Div = lastPrice == 0 ? "--" : ((double)numDiv > 0 ? $"+{numDiv}" : $"{numDiv}"),
-                        Percent = lastPrice == 0 ? "--" : ((double)numDiv > 0 ? $"+{percentDiv.ToString("0.00")} %" : $"{percentDiv.ToString("0.00")} %"),
+                        Div = lastPrice == 0 ? "--" : (numDiv > 0 ? $"+{numDiv}" : $"{numDiv}"),
+                        Percent = lastPrice == 0 ? "--" : (numDiv > 0 ? $"+{percentDiv.ToString("0.00")} %" : $"{percentDiv.ToString("0.00")} %"),
                         numDiv = numDiv
                     };
 
@@ -149,21 +149,21 @@ namespace CoveredTrader
             {
                 if (viewStrikeList.Count != 0)
                 {
-                    int evenIdx = 0;
-                    string evenPrice = viewStrikeList[0].ToString();
-                    int fixIdx = viewStrikeList.Count - 1;
-                    string fixPrice = viewStrikeList[fixIdx].ToString();
+                    int fixIdx = 0;
+                    string fixPrice = viewStrikeList[0].ToString();
+                    int evenIdx = viewStrikeList.Count - 1;
+                    string evenPrice = viewStrikeList[evenIdx].ToString();
                     double priceDiff = 9999999;
 
                     for (int i = 0; i < viewStrikeList.Count; i++)
                     {
                         // This matches when the last price lies in [strike i, strike i+1), or at
-                        // or above the last strike. If the price is below the list, evenIdx stays
-                        // 0 and evenPrice stays the first strike.
+                        // or above the last strike. If the price is below the list, fixIdx stays
+                        // 0 and fixPrice stays the first strike.
                         if (viewStrikeList[i] <= depthLastPrice && (i == viewStrikeList.Count - 1 || viewStrikeList[i + 1] > depthLastPrice))
                         {
-                            evenIdx = i;
-                            evenPrice = viewStrikeList[i].ToString();
+                            fixIdx = i;
+                            fixPrice = viewStrikeList[i].ToString();
                         }
 
                         string callCode = $"{optKey.Split('.')[0]}.{viewStrikeList[i]}.{optKey.Split('.')[1]}.C";
@@ -187,8 +187,8 @@ namespace CoveredTrader
 
                                 if (Math.Abs(callCurPrice - putCurPrice) < priceDiff)
                                 {
-                                    fixIdx = i;
-                                    fixPrice = viewStrikeList[i].ToString();
+                                    evenIdx = i;
+                                    evenPrice = viewStrikeList[i].ToString();
                                     priceDiff = Math.Abs(callCurPrice - putCurPrice);
                                 }
                             }
@@ -201,7 +201,7 @@ namespace CoveredTrader
                         // setupExeLevel of either end of the strike list. For example, with
                         // setupExeLevel 50, a price within 500 of the top or bottom strike
                         // triggers it.
-                        if (evenPrice.Equals(string.Empty) || (viewStrikeList[viewStrikeList.Count - 1] - depthLastPrice <= (10 * setupExeLevel) || (depthLastPrice - viewStrikeList[0] <= (10 * setupExeLevel))))
+                        if (fixPrice.Equals(string.Empty) || (viewStrikeList[viewStrikeList.Count - 1] - depthLastPrice <= (10 * setupExeLevel) || (depthLastPrice - viewStrikeList[0] <= (10 * setupExeLevel))))
                         {
                             // Clearing is_Depth first stops ProcessUpdateOptQueue and blocks
                             // option updates in ProcessDepth while the grid is rebuilt.
@@ -212,7 +212,7 @@ namespace CoveredTrader
 
                     // modifyFixPrice parses this string as three '|' parts. An empty result,
                     // returned when there are no strikes or on error, skips the UI update.
-                    modifyFlag = $"{fixPrice}|{evenPrice}|{evenIdx}";
+                    modifyFlag = $"{evenPrice}|{fixPrice}|{fixIdx}";
                 }
             }
             catch (Exception ex) { Log($"modifyProcess: {ex.ToString()}"); }
@@ -227,7 +227,7 @@ namespace CoveredTrader
                 string[] modifyFlags = modifyFlag.Split('|');
                 if (modifyFlags.Length == 3)
                 {
-                    int evenIdx = int.Parse(modifyFlags[2]);
+                    int fixIdx = int.Parse(modifyFlags[2]);
 
                     // Rows are repainted only when the value differs from the stored evenprice, so
                     // repeated calls with the same strike do nothing.
@@ -293,11 +293,11 @@ namespace CoveredTrader
                                     // divided by the row height and rounded up.
                                     int viewRowCnt = (int)Math.Ceiling((plOptionGrid.Height - 30) / (double)rowheight);
 
-                                    // This scrolls so that row setupGridRow-evenIdx sits about
+                                    // This scrolls so that row setupGridRow-fixIdx sits about
                                     // mid-view, clamped to [0, setupGridRow-viewRowCnt-1]. For
-                                    // example, setupGridRow 40, evenIdx 10 and viewRowCnt 10 give
+                                    // example, setupGridRow 40, fixIdx 10 and viewRowCnt 10 give
                                     // 40-10-5=25, then min(25, 29)=25.
-                                    optionGridView.FirstDisplayedScrollingRowIndex = Math.Max(Math.Min(Math.Max(0, setupGridRow - evenIdx - (int)(viewRowCnt * 0.5)), (setupGridRow - viewRowCnt - 1)), 0);
+                                    optionGridView.FirstDisplayedScrollingRowIndex = Math.Max(Math.Min(Math.Max(0, setupGridRow - fixIdx - (int)(viewRowCnt * 0.5)), (setupGridRow - viewRowCnt - 1)), 0);
                                 }
                             }
                             else

@@ -166,11 +166,11 @@ namespace CoveredTrader
 
                         if (runProfitLossList.Count != 0)
                         {
-                            // zerocount counts rows priced at 0, isTouch counts filled futures
+                            // zerocount counts rows priced at 0, filledFuturesCount counts filled futures
                             // legs, and tempMinLoss sums the premium paid on filled option legs.
-                            int zerocount = 0, isTouch = 0;
+                            int zerocount = 0, filledFuturesCount = 0;
                             double tempMinLoss = 0;
-                            var profitLossCalculateTask = Task.Run(() =>
+                            double profitLoss = await Task.Run(() =>
                             {
                                 double sumProfitLoss = 0;
                                 foreach (var runProfitLoss in runProfitLossList)
@@ -196,7 +196,7 @@ namespace CoveredTrader
                                             if (runProfitLoss.ContractCode.Split('.').Length == 2) //單式 期貨
                                             {
                                                 sumProfitLoss = sumProfitLoss + (priceDisparity * 10);
-                                                isTouch++;
+                                                filledFuturesCount++;
                                             }
 
                                             // A code with four parts is an option leg worth 50 per
@@ -212,7 +212,6 @@ namespace CoveredTrader
                                 }
                                 return Math.Round(sumProfitLoss);
                             });
-                            double profitLoss = await profitLossCalculateTask;
 
                             // Limits and expiry are acted on only when every row had non-zero
                             // prices.
@@ -405,11 +404,11 @@ namespace CoveredTrader
                                                         }
                                                         break;
                                                     // Option legs open only after at least one futures
-                                                    // leg has filled in this pass, since isTouch counts
+                                                    // leg has filled in this pass, since filledFuturesCount counts
                                                     // filled futures rows.
                                                     case 4: //單式 選擇權
                                                         {
-                                                            if (isTouch != 0)
+                                                            if (filledFuturesCount != 0)
                                                             {
                                                                 // numTouchPrice is a WinForms control set from this
                                                                 // method's thread.
@@ -591,16 +590,16 @@ namespace CoveredTrader
             cbFuturesAccount.Text = futuresAccount;
 
             var listFuturesAcc = new List<string>();
-            List<string> getCAMsg = LANMEVIKProcess.getCAMsg();
-            for (int i = 0; i < getCAMsg.Count; i++)
+            List<string> caMsgList = LANMEVIKProcess.getCAMsg();
+            for (int i = 0; i < caMsgList.Count; i++)
             {
                 // Only entries containing "期" count as futures accounts.
-                if (getCAMsg[i].Contains("期")) listFuturesAcc.Add(getCAMsg[i]);
+                if (caMsgList[i].Contains("期")) listFuturesAcc.Add(caMsgList[i]);
             }
 
             cbFuturesAccount.Items.Clear();
             cbFuturesAccount.Items.AddRange(listFuturesAcc.ToArray());
-            getCAMsg.Clear();
+            caMsgList.Clear();
 
             // The saved account must appear in the API list before it is used.
             if (listFuturesAcc.Exists(p => p.Equals(futuresAccount)))

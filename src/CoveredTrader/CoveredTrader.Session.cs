@@ -22,8 +22,7 @@ namespace CoveredTrader
         {
             int sBeginDate = int.Parse(dtStatusBegin.Value.ToString("yyyyMMdd"));
             int sFinalDate = int.Parse(dtStatusFinal.Value.ToString("yyyyMMdd"));
-            var list = await Task.Run(() => { return DataCollation.SerchExecuteStatus(sBeginDate, sFinalDate); });
-            var statusList = list;
+            var statusList = await Task.Run(() => { return DataCollation.SerchExecuteStatus(sBeginDate, sFinalDate); });
             // The rows are cleared here on the UI thread and filled later through BeginInvoke, so
             // the fill runs after this handler returns.
             statusGridView.Rows.Clear();
@@ -45,20 +44,20 @@ namespace CoveredTrader
 
             var executeList = await Task.Run(() =>
             {
-                List<string> codeLIst = new List<string>();
+                List<string> codeList = new List<string>();
 
                 // "全部" always sits at index 0; btnCoveredSerch_Click relies on this.
-                codeLIst.Add("全部");
+                codeList.Add("全部");
                 for (int i = 0; i < statusList.Count; i++)
                 {
                     // Each covered code is listed once, in the order of first appearance.
-                    if (!codeLIst.Exists(p => p.Equals(statusList[i].nCoveredCode)))
+                    if (!codeList.Exists(p => p.Equals(statusList[i].nCoveredCode)))
                     {
-                        codeLIst.Add(statusList[i].nCoveredCode);
+                        codeList.Add(statusList[i].nCoveredCode);
                     }
                 }
 
-                return codeLIst;
+                return codeList;
             });
 
             cbCoveredCode.Items.Clear();
@@ -87,8 +86,7 @@ namespace CoveredTrader
                 else { if (i == cbCoveredCode.SelectedIndex) { serchCodeList.Add(cbCoveredCode.Items[i].ToString().Trim()); } }
             }
 
-            var list = await Task.Run(() => { return DataCollation.SerchCoveredStrategy(serchCodeList); });
-            var coveredList = list;
+            var coveredList = await Task.Run(() => { return DataCollation.SerchCoveredStrategy(serchCodeList); });
             recordGridView.Rows.Clear();
             recordGridView.BeginInvoke(new Action(() =>
             {
@@ -131,8 +129,7 @@ namespace CoveredTrader
             // runs on a pool task.
             if (this.InvokeRequired)
             {
-                DoGetReport controlDelegate = new DoGetReport(getReport);
-                this.Invoke(controlDelegate);
+                this.Invoke(new DoGetReport(getReport));
             }
             else
             {
@@ -283,7 +280,7 @@ namespace CoveredTrader
                 // The futures gap is pulled down so that five times it fits under the option gap,
                 // in steps of 10. For example, an option gap of 230 gives floor(230 / 50) * 10 =
                 // 40, and 40 * 5 = 200 stays at or below 230.
-                setupFuturesGap = (int)Math.Floor((double)setupOptionGap / (double)50) * 10;
+                setupFuturesGap = (int)Math.Floor(setupOptionGap / 50.0) * 10;
                 // Setting the control value raises numFuturesGap_ValueChanged. By then the rule
                 // already holds, so that handler only saves and resets.
                 numFuturesGap.Value = setupFuturesGap;
@@ -743,15 +740,14 @@ namespace CoveredTrader
         {
             // Messages have the form "tag:payload". Only the part before the first colon selects
             // the case.
-            string[] progress = msg.Split(':');
-            switch (progress[0])
+            string[] msgParts = msg.Split(':');
+            switch (msgParts[0])
             {
                 case "Complete":
                     Log("下載交易商品中");
                     break;
 
                 case "Contract":
-                    contractList = new List<Contract>();
                     contractList = MdcDetail.getContract();
                     // Contracts are ordered by settlement date, so the first futures entry listed
                     // comes from the earliest-settling contract.
@@ -820,7 +816,7 @@ namespace CoveredTrader
                 case "OnQuotationResponse":
                     // The payload keeps everything after the first colon, including any further
                     // colons.
-                    WriteLog(msg.Substring(progress[0].Length + 1));
+                    WriteLog(msg.Substring(msgParts[0].Length + 1));
                     break;
 
                 default:
@@ -830,10 +826,9 @@ namespace CoveredTrader
             }
         }
 
-        public async void DealDepthStatus(string Key)
+        public async void DealDepthStatus(string key)
         {
-            JsonDepth json = await Task.Run(() => { return MdcDetail.MdcGetDepth(Key); });
-            JsonDepth js = json;
+            JsonDepth js = await Task.Run(() => { return MdcDetail.MdcGetDepth(key); });
             // A null depth result is skipped, and processing runs off the UI thread.
             if (js != null)
             {

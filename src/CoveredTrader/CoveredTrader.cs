@@ -37,8 +37,8 @@ namespace CoveredTrader
         private float plExecuteStatusWidth;
         private float plCoveredRecordWidth;
         private float plCoveredRecordHeight;
-        private float tpResponseWidth;
-        private float tpResponseHeight;
+        private float tpReportWidth;
+        private float tpReportHeight;
         private float plOrderReportWidth;
         private float plOrderReportHeight;
         private float tpHoldWidth;
@@ -70,7 +70,7 @@ namespace CoveredTrader
             new ConcurrentQueue<HoldStatus>();
 
         private bool _isholdProcessing;
-        private static RotatableLabel lbl;
+        private static RotatableLabel lbResizeWidth;
 
         // controls
         private System.ComponentModel.IContainer components;
@@ -184,32 +184,32 @@ namespace CoveredTrader
             CheckForIllegalCrossThreadCalls = false;
             coveredMethod = this;
 
-            lbl = new RotatableLabel();
-            lbl.Text = "▲";
-            lbl.RotateAngle = 270;
-            lbl.Location = new Point(301, 20);
-            lbl.Size = new Size(24, 19);
-            lbl.BackColor = Color.LightGray;
-            lbl.ForeColor = Color.Black;
-            lbl.Click += new EventHandler(lbResizeWidth_Click);
-            this.plExecute.Controls.Add(lbl);
+            lbResizeWidth = new RotatableLabel();
+            lbResizeWidth.Text = "▲";
+            lbResizeWidth.RotateAngle = 270;
+            lbResizeWidth.Location = new Point(301, 20);
+            lbResizeWidth.Size = new Size(24, 19);
+            lbResizeWidth.BackColor = Color.LightGray;
+            lbResizeWidth.ForeColor = Color.Black;
+            lbResizeWidth.Click += new EventHandler(lbResizeWidth_Click);
+            this.plExecute.Controls.Add(lbResizeWidth);
             Resize += MainForm_Resize;
 
             pricedivGridView.GetType().GetProperty("DoubleBuffered"
-                 , System.Reflection.BindingFlags.NonPublic |
-                  System.Reflection.BindingFlags.Instance).SetValue(pricedivGridView, true, null);
+                 , BindingFlags.NonPublic |
+                  BindingFlags.Instance).SetValue(pricedivGridView, true, null);
             futuresGridView.GetType().GetProperty("DoubleBuffered"
-                 , System.Reflection.BindingFlags.NonPublic |
-                  System.Reflection.BindingFlags.Instance).SetValue(futuresGridView, true, null);
+                 , BindingFlags.NonPublic |
+                  BindingFlags.Instance).SetValue(futuresGridView, true, null);
             optionGridView.GetType().GetProperty("DoubleBuffered"
-                 , System.Reflection.BindingFlags.NonPublic |
-                  System.Reflection.BindingFlags.Instance).SetValue(optionGridView, true, null);
+                 , BindingFlags.NonPublic |
+                  BindingFlags.Instance).SetValue(optionGridView, true, null);
             orderReportGridView.GetType().GetProperty("DoubleBuffered"
-                 , System.Reflection.BindingFlags.NonPublic |
-                  System.Reflection.BindingFlags.Instance).SetValue(orderReportGridView, true, null);
+                 , BindingFlags.NonPublic |
+                  BindingFlags.Instance).SetValue(orderReportGridView, true, null);
             holdStatusGridView.GetType().GetProperty("DoubleBuffered"
-                 , System.Reflection.BindingFlags.NonPublic |
-                  System.Reflection.BindingFlags.Instance).SetValue(holdStatusGridView, true, null);
+                 , BindingFlags.NonPublic |
+                  BindingFlags.Instance).SetValue(holdStatusGridView, true, null);
 
             _updateOptTimer = new System.Windows.Forms.Timer();
             _updateOptTimer.Interval = 100;
@@ -363,8 +363,8 @@ namespace CoveredTrader
             this.plExecuteStatusWidth = this.plExecuteStatus.Width;
             this.plCoveredRecordWidth = this.plCoveredRecord.Width;
             this.plCoveredRecordHeight = this.plCoveredRecord.Height;
-            this.tpResponseWidth = this.tpLog.Width;
-            this.tpResponseHeight = this.tpLog.Height;
+            this.tpReportWidth = this.tpLog.Width;
+            this.tpReportHeight = this.tpLog.Height;
             this.plOrderReportWidth = this.plOrderReport.Width;
             this.plOrderReportHeight = this.plOrderReport.Height;
             this.tpHoldWidth = this.tpHold.Width;
@@ -384,7 +384,7 @@ namespace CoveredTrader
                 this.logBox.Width = (int)(this.logBoxWidth + scaleX);
                 this.plExecuteStatus.Width = (int)(this.plExecuteStatusWidth + scaleX);
                 this.plCoveredRecord.Width = (int)(this.plCoveredRecordWidth + scaleX);
-                this.tpReport.Width = (int)(this.tpResponseWidth + scaleX);
+                this.tpReport.Width = (int)(this.tpReportWidth + scaleX);
                 this.plOrderReport.Width = (int)(this.plOrderReportWidth + scaleX);
                 this.tpHold.Width = (int)(this.tpHoldWidth + scaleX);
                 this.plHoldStatus.Width = (int)(this.plHoldStatusWidth + scaleX);
@@ -399,7 +399,7 @@ namespace CoveredTrader
                 this.tcViewer.Height = (int)(this.tcViewerHeight + scaleY);
                 this.tpLog.Height = (int)(this.tpLogHeight + scaleY);
                 this.plCoveredRecord.Height = (int)(this.plCoveredRecordHeight + scaleY);
-                this.tpReport.Height = (int)(this.tpResponseHeight + scaleY);
+                this.tpReport.Height = (int)(this.tpReportHeight + scaleY);
                 this.plOrderReport.Height = (int)(this.plOrderReportHeight + scaleY);
                 this.tpHold.Height = (int)(this.tpHoldHeight + scaleY);
                 this.plHoldStatus.Height = (int)(this.plHoldStatusHeight + scaleY);
@@ -466,7 +466,7 @@ namespace CoveredTrader
                     if ((j - idxTable[0]) % 6 == 2)
                     {
                         double w = 0;
-                        Double.TryParse(webTable[j].ToString(), out w);
+                        Double.TryParse(webTable[j], out w);
                         trList.Add(w);
                     }
                 }
@@ -574,15 +574,15 @@ namespace CoveredTrader
             string outDate = strtime >= exitClock ? currentDateTime.AddDays(1).ToString("yyyyMMdd") : currentDateTime.ToString("yyyyMMdd");
             outDateTime = new DateTime(Int32.Parse(outDate.Substring(0, 4)), Int32.Parse(outDate.Substring(4, 2)), Int32.Parse(outDate.Substring(6, 2)), Int32.Parse(exitClock.ToString().PadLeft(6, '0').Substring(0, 2)), Int32.Parse((exitClock + 500).ToString().PadLeft(6, '0').Substring(2, 2)), 0);
 
-            DateTime el_date = new DateTime(Int32.Parse(strategyDate.Substring(0, 4)), Int32.Parse(strategyDate.Substring(4, 2)), Int32.Parse(strategyDate.Substring(6, 2)), 5 + savetimeMgr, 50, 0);
-            var b_switch = true;
-            if (strtime > exitClock && strtime < Int32.Parse(el_date.ToString("HHmmss")))
+            DateTime orderSystemTime = new DateTime(Int32.Parse(strategyDate.Substring(0, 4)), Int32.Parse(strategyDate.Substring(4, 2)), Int32.Parse(strategyDate.Substring(6, 2)), 5 + savetimeMgr, 50, 0);
+            var isOrderSystemUp = true;
+            if (strtime > exitClock && strtime < Int32.Parse(orderSystemTime.ToString("HHmmss")))
             {
-                b_switch = false;
-                Log($"下單系統尚未啟動，請於 {el_date.ToString("HH:mm:ss")} 後再重新連線");
+                isOrderSystemUp = false;
+                Log($"下單系統尚未啟動，請於 {orderSystemTime.ToString("HH:mm:ss")} 後再重新連線");
             }
 
-            if (b_switch)
+            if (isOrderSystemUp)
             {
                 // The clock loop calls this again at the daily exit and keeps running, so no
                 // second loop is started while it runs.
@@ -616,16 +616,16 @@ namespace CoveredTrader
                 string strClock = currentDateTime.ToString("HHmmss");
                 if (int.Parse(strDate) > exitDays || (int.Parse(strDate) == exitDays && int.Parse(strClock) >= exitClock))
                 {
-                    bool e = false;
+                    bool exited = false;
                     int setTimer = 6;
                     if (autoProcess)
                     {                        
                         if (!is_Exit)
                         {
-                            e = LANMEVIKProcess.exitFutures();
+                            exited = LANMEVIKProcess.exitFutures();
 
-                            if (!e)
-                                e = LANMEVIKProcess.exitFutures();
+                            if (!exited)
+                                exited = LANMEVIKProcess.exitFutures();
                         }
 
                         disLink();
@@ -680,11 +680,11 @@ namespace CoveredTrader
                 }
 
                 string readExeTest = initSetup.IniReadValue("CheckSetup", "edexecuteTest");
-                if (!readExeTest.Equals(String.Empty)) chkExecuteTest.Checked = readExeTest.ToUpper().Equals("TRUE") ? true : false;
+                if (!readExeTest.Equals(String.Empty)) chkExecuteTest.Checked = readExeTest.ToUpper().Equals("TRUE");
                 string readAutoLogin = initSetup.IniReadValue("CheckSetup", "edautoLogin");
-                if (!readAutoLogin.Equals(String.Empty)) chkAutoLogin.Checked = readAutoLogin.ToUpper().Equals("TRUE") ? true : false;
+                if (!readAutoLogin.Equals(String.Empty)) chkAutoLogin.Checked = readAutoLogin.ToUpper().Equals("TRUE");
                 string readAutoExecute = initSetup.IniReadValue("CheckSetup", "edautoExecute");
-                if (!readAutoExecute.Equals(String.Empty)) chkAutoExecute.Checked = readAutoExecute.ToUpper().Equals("TRUE") ? true : false;
+                if (!readAutoExecute.Equals(String.Empty)) chkAutoExecute.Checked = readAutoExecute.ToUpper().Equals("TRUE");
 
                 var execZone = initSetup.IniReadValue("CheckSetup", "edoptZone");
                 if (execZone.Equals("H"))
@@ -694,7 +694,7 @@ namespace CoveredTrader
                 }
 
                 string readDueOut = initSetup.IniReadValue("CheckSetup", "eddueOut");
-                if (!readDueOut.Equals(String.Empty)) chkDueOut.Checked = readDueOut.ToUpper().Equals("TRUE") ? true : false;
+                if (!readDueOut.Equals(String.Empty)) chkDueOut.Checked = readDueOut.ToUpper().Equals("TRUE");
 
             }
             catch (Exception ex)

@@ -33,7 +33,7 @@ namespace CoveredTrader
                         {
                             JsonDepth depth = null;
                             List<ViewExecute> viewExecutes = new List<ViewExecute>();
-                            ViewExecute viewExecute = new ViewExecute();
+                            ViewExecute viewExecute;
 
                             // numExecutePlus supplies the quantity. A zero quantity stops viewing
                             // with a prompt instead of building rows whose Side would be zero.
@@ -96,7 +96,7 @@ namespace CoveredTrader
                                             // at least setupMinCharge on its own. If no attempt
                                             // passes, tempSCallPrice stays 0 and the else branch
                                             // below reports too little premium.
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null && depth.BidAskList[0].BidPrice >= setupMinCharge)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null && depth.BidAskList[0].BidPrice >= setupMinCharge)
                                             {
                                                 tempSCallPrice = depth.BidAskList[0].BidPrice;
                                                 tempBCallPrice = depth.BidAskList[0].AskPrice;
@@ -149,14 +149,13 @@ namespace CoveredTrader
                                             // executeItems is replaced with the new list each
                                             // pass, and the grid refresh captures the field rather
                                             // than the local list.
-                                            executeItems = new List<ViewExecute>();
                                             executeItems = viewExecutes;
 
                                             // The grid update is posted to the UI thread when this
                                             // code runs off it, and called directly otherwise.
                                             if (coveredGridView.InvokeRequired)
                                             {
-                                                coveredGridView.BeginInvoke(new System.Action(() =>
+                                                coveredGridView.BeginInvoke(new Action(() =>
                                                 {
                                                     viewExecuteItems(executeItems);
                                                 }));
@@ -200,7 +199,7 @@ namespace CoveredTrader
 
                                             // For CS the put's top bid alone must reach
                                             // setupMinCharge.
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null && depth.BidAskList[0].BidPrice >= setupMinCharge)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null && depth.BidAskList[0].BidPrice >= setupMinCharge)
                                             {
                                                 tempSPutPrice = depth.BidAskList[0].BidPrice;
                                                 tempBPutPrice = depth.BidAskList[0].AskPrice;
@@ -243,12 +242,11 @@ namespace CoveredTrader
                                             };
                                             viewExecutes.Add(viewExecute);
 
-                                            executeItems = new List<ViewExecute>();
                                             executeItems = viewExecutes;
 
                                             if (coveredGridView.InvokeRequired)
                                             {
-                                                coveredGridView.BeginInvoke(new System.Action(() =>
+                                                coveredGridView.BeginInvoke(new Action(() =>
                                                 {
                                                     viewExecuteItems(executeItems);
                                                 }));
@@ -288,7 +286,7 @@ namespace CoveredTrader
 
                                             depth = await System.Threading.Tasks.Task.Run(() => MdcDetail.MdcGetDepth(tempCallCode));
 
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
                                             {
                                                 tempSCallPrice = depth.BidAskList[0].BidPrice;
                                                 tempBCallPrice = depth.BidAskList[0].AskPrice;
@@ -313,7 +311,7 @@ namespace CoveredTrader
 
                                             depth = await System.Threading.Tasks.Task.Run(() => MdcDetail.MdcGetDepth(tempPutCode));
 
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
                                             {
                                                 tempSPutPrice = depth.BidAskList[0].BidPrice;
                                                 tempBPutPrice = depth.BidAskList[0].AskPrice;
@@ -368,12 +366,11 @@ namespace CoveredTrader
                                             };
                                             viewExecutes.Add(viewExecute);
 
-                                            executeItems = new List<ViewExecute>();
                                             executeItems = viewExecutes;
 
                                             if (coveredGridView.InvokeRequired)
                                             {
-                                                coveredGridView.BeginInvoke(new System.Action(() =>
+                                                coveredGridView.BeginInvoke(new Action(() =>
                                                 {
                                                     viewExecuteItems(executeItems);
                                                 }));
@@ -409,7 +406,7 @@ namespace CoveredTrader
 
                                             depth = await System.Threading.Tasks.Task.Run(() => MdcDetail.MdcGetDepth(tempCallCode));
 
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
                                             {
                                                 tempSCallPrice = depth.BidAskList[0].BidPrice;
                                                 tempBCallPrice = depth.BidAskList[0].AskPrice;
@@ -432,7 +429,7 @@ namespace CoveredTrader
 
                                             depth = await System.Threading.Tasks.Task.Run(() => MdcDetail.MdcGetDepth(tempPutCode));
 
-                                            if (is_Depth && depth != null && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
+                                            if (is_Depth && depth != null && depth.BidAskList.Count != 0 && depth.BidAskList[0] != null)
                                             {
                                                 tempSPutPrice = depth.BidAskList[0].BidPrice;
                                                 tempBPutPrice = depth.BidAskList[0].AskPrice;
@@ -480,12 +477,11 @@ namespace CoveredTrader
                                             };
                                             viewExecutes.Add(viewExecute);
 
-                                            executeItems = new List<ViewExecute>();
                                             executeItems = viewExecutes;
 
                                             if (coveredGridView.InvokeRequired)
                                             {
-                                                coveredGridView.BeginInvoke(new System.Action(() =>
+                                                coveredGridView.BeginInvoke(new Action(() =>
                                                 {
                                                     viewExecuteItems(executeItems);
                                                 }));
@@ -597,7 +593,7 @@ namespace CoveredTrader
                     // The colour change is queued to the UI thread, while callLevel is updated
                     // straight away. The next comparison therefore uses the new level even before
                     // the repaint has run.
-                    optionGridView.BeginInvoke(new System.Action(() =>
+                    optionGridView.BeginInvoke(new Action(() =>
                     {
                         if (disCall != -1)
                         {
@@ -631,7 +627,7 @@ namespace CoveredTrader
                         if (int.Parse(row.Cells["strikeprice"].Value.ToString()).Equals(tempPutLevel))
                             enPut = row.Index;
                     }
-                    optionGridView.BeginInvoke(new System.Action(() =>
+                    optionGridView.BeginInvoke(new Action(() =>
                     {
                         if (disPut != -1)
                         {
