@@ -24,8 +24,9 @@ namespace CoveredTrader.Tests
         public void Dispose()
         {
             server?.Stop();
+            if (!f.Get<bool>("is_Link")) return;
             int logged = f.Logs().Length;
-            if (f.Get<bool>("is_Link")) f.Ui(() => f.Call("disLink"));
+            f.Ui(() => f.Call("disLink"));
             f.WaitFor(() => f.Disconnected(logged), 10);
         }
 
